@@ -646,8 +646,8 @@ public sealed class AudioCaptureService : IDisposable
                 // Taken before DisposeDevices clears _channels; PeakOf yields 0 for a source kind
                 // that never existed.
                 Levels = new CaptureLevels(
-                    HadMicrophone: _channels.Any(c => !c.IsLoopback),
-                    HadSystemAudio: _channels.Any(c => c.IsLoopback),
+                    HasMicrophone: _channels.Any(c => !c.IsLoopback),
+                    HasSystem: _channels.Any(c => c.IsLoopback),
                     MicrophonePeak: PeakOf(false),
                     SystemPeak: PeakOf(true));
 

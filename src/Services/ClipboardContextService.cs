@@ -133,7 +133,7 @@ public sealed class ClipboardContextService
             // Frühere Zwischenablage wiederherstellen.
             if (backup is not null)
             {
-                Win32Clipboard.SetText(backup, privacy: true);
+                Win32Clipboard.SetText(backup, transient: true);
             }
             else if (wasEmpty)
             {
@@ -273,7 +273,7 @@ public sealed class ClipboardContextService
                 }
                 if (backup is not null)
                 {
-                    Win32Clipboard.SetText(backup, privacy: true);
+                    Win32Clipboard.SetText(backup, transient: true);
                 }
                 else
                 {

@@ -3,6 +3,7 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 
+using SpeakLord.Infrastructure;
 using SpeakLord.Models;
 using SpeakLord.Speakers;
 
