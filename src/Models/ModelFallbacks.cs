@@ -35,7 +35,7 @@ public static class ModelFallbacks
     /// Ob Ausweichmodelle wegen ihres Preises nicht automatisch verwendet werden.
     /// </summary>
     public static bool HasWithheldSteps(ApiEndpointConfig config, ModelUse use, FallbackMode mode)
-        => mode is FallbackMode.Off or FallbackMode.SlightlyPricier
+        => mode is FallbackMode.NoExtraCost or FallbackMode.SlightlyPricier
            && Candidates(config, use).Any(step => !IsAllowed(step, mode));
 
     /// <summary>

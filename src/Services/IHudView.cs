@@ -33,7 +33,7 @@ public interface IHudView
         string? pricierHint = null,
         bool settingsFirst = false);
 
-    void ShowHint(string message, bool isWarning);
+    void ShowHint(string message, bool isError);
 
     void ShowDone(string message);
 

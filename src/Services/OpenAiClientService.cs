@@ -133,6 +133,24 @@ namespace SpeakLord.Services
             return TranscribeMultimodalAsync(config, chunk, previousTail, ct, false, usage, allowFallback);
         }
 
+        /// <summary>Wie <see cref="TranscribeAsync"/>, dazu Wort- und Segmentzeitmarken relativ zum
+        /// Chunk-Anfang; <c>Items</c> ist null, wenn der Dienst keine liefert.</summary>
+        public async Task<TimedTranscription> TranscribeTimedAsync(SttConfig config, AudioChunk chunk, string? previousTail,
+            CancellationToken ct, ModelUsage? usage = null, bool allowFallback = true)
+        {
+            if (config.TransportMode == SttTransportMode.MultimodalChat)
+            {
+                // The chunk offset is added by the caller, so the lines are read from 0.
+                var lines = await TranscribeMultimodalAsync(config, chunk, previousTail, ct, true, usage, allowFallback).ConfigureAwait(false);
+                return new TimedTranscription(SpeakLord.Speakers.SpeakerTranscript.StripTimestamps(lines),
+                    SpeakLord.Speakers.SpeakerTranscript.ParseTimestampedLines(lines, 0));
+            }
+            var json = await SendStandardAsync(config, chunk, previousTail, true, ct, usage, allowFallback).ConfigureAwait(false);
+            if (json is JsonObject obj && obj["text"] is JsonValue value)
+                return new TimedTranscription(JoinSegmentBreaks(value.ToString()), ParseVerboseJson(json));
+            throw new ApiException("Die STT-Antwort enthält kein Feld „text“.", 200, json?.ToJsonString());
+        }
+
         /// <summary>
         /// Das Zeitlimit gilt je Versuch – schlägt es zu, darf ein Fallback einspringen.
         /// Es errechnet sich aus der Länge der Datei (Baseline + Sekunden pro Audio-Sekunde), bei

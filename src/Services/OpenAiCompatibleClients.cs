@@ -35,6 +35,6 @@ public sealed class ApiException : Exception
 public sealed record ConnectionTestResult(bool Success, int? StatusCode, string Message);
 
 /// <summary>
-/// Result of a timestamped transcription: the full text plus its timed segments.
+/// Result of a timestamped transcription: the full text plus its timed segments (null: none).
 /// </summary>
-public sealed record TimedTranscription(string Text, List<TimedText> Items);
+public sealed record TimedTranscription(string Text, List<TimedText>? Items);

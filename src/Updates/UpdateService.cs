@@ -658,6 +658,33 @@ public sealed partial class UpdateService : IDisposable
         }
     }
 
+    /// <summary>
+    /// Puts the previous program file back after the new one failed to start; the new file is
+    /// parked as <c>.failed</c>. The new process may still hold its file, so this retries.
+    /// </summary>
+    private static void RestorePrevious(string oldPath, string exePath)
+    {
+        for (int attempt = 0; attempt < 20; attempt++)
+        {
+            try
+            {
+                if (File.Exists(exePath))
+                    File.Move(exePath, exePath + ".failed", true);
+                File.Move(oldPath, exePath);
+                return;
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+            {
+                if (attempt == 19)
+                {
+                    Log.Error("Die bisherige Programmdatei ließ sich nicht zurückholen.", ex);
+                    return;
+                }
+                Thread.Sleep(250);
+            }
+        }
+    }
+
     public static void CompleteUpdate(string? installedExePath = null)
         => CompleteUpdate(installedExePath ?? AppPaths.ExecutablePath ?? string.Empty, StagingDirectory);
 
@@ -825,6 +852,35 @@ public sealed partial class UpdateService : IDisposable
         var ct = _lifetime.Token;
         // The lifetime token ends the deferred discard when the service is disposed.
         return Task.Run(() => DiscardWhenIdleAsync(ct));
+    }
+
+    /// <summary>
+    /// Cancels a running download, waits until the check or download holding the gate is over,
+    /// then discards, unless a new download cleared the request meanwhile.
+    /// </summary>
+    private async Task DiscardWhenIdleAsync(CancellationToken ct)
+    {
+        // _activeDownload is cleared under the lock before its source is disposed.
+        lock (_downloadLock)
+            _activeDownload?.Cancel();
+        try
+        {
+            await _gate.WaitAsync(ct).ConfigureAwait(false);
+        }
+        catch (OperationCanceledException)
+        {
+            // The service was disposed; nothing is left to discard for.
+            return;
+        }
+        try
+        {
+            if (_discardRequested)
+                DiscardCore();
+        }
+        finally
+        {
+            _gate.Release();
+        }
     }
 
     private void DiscardCore()
