@@ -416,7 +416,7 @@ public partial class App : Application, INotifier
 
         // This is async void. An exception after the await goes to the dispatcher and is handled
         // by OnDispatcherUnhandledException.
-        await _updates.CheckAsync(showFailureToast: true);
+        await _updates.CheckAsync(manual: true);
         switch (_updates.State)
         {
             case UpdateState.UpToDate:

@@ -61,7 +61,7 @@ public partial class SettingsWindow : System.Windows.Window
             UpdateStatus.SetResourceReference(TextElement.ForegroundProperty, "WarningTextBrush");
         }
         UpdateInfo.Text = _updates.Describe() + (ageNotice is null ? string.Empty : "\n\n" + ageNotice)
-            + "\n\nSpeakLord fragt dafür beim Update-Server (updates.example) nach der neuesten Version. "
+            + "\n\nSpeakLord fragt dafür beim Update-Server (downloads.example) nach der neuesten Version. "
             + "Übertragen werden nur die Abfrage selbst und die installierte Versionsnummer – keine Aufnahmen, Texte oder Einstellungen."
             + "\n\nJedes Update ist signiert und wird vor der Installation geprüft. "
             + "Startet eine neue Version nicht, kehrt SpeakLord von selbst zur vorherigen zurück."
@@ -136,7 +136,7 @@ public partial class SettingsWindow : System.Windows.Window
     private async void UpdateCheck_Click(object sender, RoutedEventArgs e)
     {
         FlushSave();
-        await _updates.CheckAsync(respectErrorPause: false);
+        await _updates.CheckAsync(manual: true);
         RefreshUpdateStatus();
     }
 
