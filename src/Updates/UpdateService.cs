@@ -867,7 +867,7 @@ public sealed partial class UpdateService : IDisposable
         {
             await _gate.WaitAsync(ct).ConfigureAwait(false);
         }
-        catch (OperationCanceledException)
+        catch (Exception ex) when (ex is OperationCanceledException or ObjectDisposedException)
         {
             // The service was disposed; nothing is left to discard for.
             return;
