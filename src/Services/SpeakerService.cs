@@ -64,7 +64,7 @@ public sealed class SpeakerService
                 ExportClip(wavPath, (start, end), matched.Id);
             }
         }
-        Log.Info($"Sprecher: {result.Count} zugeordnet, davon {result.Values.Count(p => p.IsNamed)} wiedererkannt.");
+        Log.Info($"Sprecher: {result.Count} zugeordnet, davon {assignment.Count(a => a >= 0)} wiedererkannt.");
         return new SessionSpeakers(analysis, result);
     }
 

@@ -15,7 +15,7 @@ public sealed class DetectedSpeaker
 {
     public int Index { get; init; }
     public double SpeechSeconds { get; init; }
-    public float[] Embedding { get; init; }
+    public float[]? Embedding { get; init; }
     public (double Start, double End)? Clip { get; init; }
 }
 

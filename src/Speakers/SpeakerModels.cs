@@ -16,13 +16,13 @@ public static class SpeakerModels
     /// externem Gewichtsdatenblock und NVIDIA TitaNet-Small.</summary>
     public static readonly IReadOnlyList<ModelFile> Files =
     [
-        new ModelFile("nemotron3-diarization\\model_q4.onnx",
+        new ModelFile(Path.Combine("nemotron3-diarization", "model_q4.onnx"),
             Base + "model_q4.onnx", 359_731,
             "3e5e93dfd8289770343c402079d36034faa4a2eac260f66115f85ba9a2de41b2"),
-        new ModelFile("nemotron3-diarization\\model_q4.onnx_data",
+        new ModelFile(Path.Combine("nemotron3-diarization", "model_q4.onnx_data"),
             Base + "model_q4.onnx_data", 82_768_000,
             "4513ed877d7cb83944bcb27c747221a7180e03f790d1c703e50af01792b7b8f4"),
-        new ModelFile("titanet\\nemo_en_titanet_small.onnx",
+        new ModelFile(Path.Combine("titanet", "nemo_en_titanet_small.onnx"),
             "https://github.com/k2-fsa/sherpa-onnx/releases/download/speaker-recongition-models/nemo_en_titanet_small.onnx",
             40_257_283,
             "ad4a1802485d8b34c722d2a9d04249662f2ece5d28a7a039063ca22f515a789e")

@@ -261,7 +261,7 @@ public sealed class SpeakerProfileStore
 
     /// <summary>Bucht eine Hörprobe in einen bestehenden Sprecher und ordnet ihn einer Unterhaltung zu. Steht
     /// <paramref name="embeddingWeight"/> auf 0, fließt die Probe nicht in den Schwerpunkt ein.</summary>
-    public void RecordSession(SpeakerProfile profile, long sessionId, float[] embedding, double speechSeconds, string sampleText, (double Start, double End)? clip = null, double embeddingWeight = 1)
+    public void RecordSession(SpeakerProfile profile, long sessionId, float[]? embedding, double speechSeconds, string sampleText, (double Start, double End)? clip = null, double embeddingWeight = 1)
     {
         // A missing fingerprint, or one of a different length, leaves the fingerprint and weight
         // untouched. The session link, sample text and last-seen time are still written.
