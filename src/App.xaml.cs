@@ -486,7 +486,7 @@ public partial class App : Application, INotifier
             return;
         }
         // Refused while recording or processing. The staged update stays for the next start.
-        if (_services?.GetService<OrchestratorService>()?.State is AppState.Recording or AppState.Transcribing)
+        if (_services?.GetService<OrchestratorService>()?.State is AppState.Recording or AppState.Processing)
         {
             ShowInfo("Update wartet", "SpeakLord nimmt gerade auf oder verarbeitet noch. Das Update wird beim nächsten Start installiert.");
             return;
@@ -516,7 +516,7 @@ public partial class App : Application, INotifier
         switch (command)
         {
             case "toggle":
-                orchestrator?.Toggle(startedByHotkey: true);
+                orchestrator?.Toggle(captureTarget: true);
                 return;
             case "meeting":
                 orchestrator?.StartMeeting();
@@ -552,7 +552,7 @@ public partial class App : Application, INotifier
         {
             // Refused while busy, so no recording is cut off by the exit below.
             if (_services!.GetRequiredService<OrchestratorService>().State is AppState.Recording
-                or AppState.Transcribing)
+                or AppState.Processing)
             {
                 MessageBox.Show("Es läuft gerade eine Aufnahme oder Verarbeitung. Bitte erst abwarten oder abbrechen.",
                     "Alle lokalen Daten löschen", MessageBoxButton.OK, MessageBoxImage.Information);
@@ -884,7 +884,7 @@ public partial class App : Application, INotifier
 
         if (command == "toggle")
         {
-            _services!.GetRequiredService<OrchestratorService>().Toggle(startedByHotkey: true);
+            _services!.GetRequiredService<OrchestratorService>().Toggle(captureTarget: true);
         }
     }
 
@@ -1058,7 +1058,7 @@ public partial class App : Application, INotifier
             actions.Add(("Namen zuweisen", true, () =>
             {
                 ShowSettings(page: 5);
-                _settingsWindow?.ShowRecordInHistory(recordId, focusSpeakers: true);
+                _settingsWindow?.ShowRecordInHistory(recordId, showSpeakers: true);
             }));
         }
         if (!string.IsNullOrEmpty(record.MarkdownPath) && IoFile.Exists(record.MarkdownPath))

@@ -179,6 +179,9 @@ public partial class SettingsWindow
     private void SwitchToKeyOwner(bool forStt, ProviderPreset owner)
     {
         var combo = forStt ? SttPreset : LlmPreset;
+        // The typed key belongs to owner: with owner as the provider being left, the preset swap
+        // files the key under owner and hands it back, so the key field keeps it.
+        if (forStt) _sttProviderId = owner.Id; else _llmProviderId = owner.Id;
         // Assigning the item that is already selected raises no SelectionChanged, so the preset is
         // applied directly in that case.
         if (Equals(combo.SelectedItem, owner))
@@ -229,9 +232,9 @@ public partial class SettingsWindow
             SttBaseUrl.Text = gemini.BaseUrl;
             SttKey.Password = stored;
             SttKeyPlain.Text = stored;
-            // ReadStt reads index 1 back as Native and every other index as HttpMultipart. Casting
-            // the enum only round-trips if Native equals 1.
-            SttTransport.SelectedIndex = (int)SttTransportMode.Native;   // Gemini hat kein OpenAI-Format
+            // ReadStt reads index 1 back as MultimodalChat and every other index as Standard.
+            // Casting the enum only round-trips because MultimodalChat equals 1.
+            SttTransport.SelectedIndex = (int)SttTransportMode.MultimodalChat;   // Gemini hat kein OpenAI-Format
             SttModel.ItemsSource = gemini.SttModels.ToList();
             // Same precondition as above: the Gemini preset must list at least one STT model.
             SttModel.Text = gemini.SttModels[0];
@@ -374,7 +377,7 @@ public partial class SettingsWindow
         BaseUrl = SttBaseUrl.Text.Trim(),
         ApiKey = SttKey.Password.Trim(),
         ModelName = SttModel.Text.Trim(),
-        TransportMode = SttTransport.SelectedIndex == 1 ? SttTransportMode.Native : SttTransportMode.HttpMultipart,
+        TransportMode = SttTransport.SelectedIndex == 1 ? SttTransportMode.MultimodalChat : SttTransportMode.Standard,
         Language = string.IsNullOrWhiteSpace(SttLanguage.Text) ? "auto" : SttLanguage.Text.Trim().ToLowerInvariant(),
         VocabularyPrompt = SttVocabulary.Text.Trim()
     };

@@ -33,11 +33,11 @@ public partial class SettingsWindow : Window {
 
         /// <summary>Eine Zeile des Schlagwort-Filters: eines der auswählbaren Schlagwörter oder der Sammeleintrag für Schlagwortlose.</summary>
         public sealed partial record TagFilterItem {
-            public int Count { get; init; }
+            public int Count { get; init; } = Count;
 
-            public bool IsActive { get; init; }
+            public bool IsActive { get; init; } = IsActive;
 
-            public bool IsUntagged { get; init; }
+            public bool IsUntagged { get; init; } = IsUntagged;
 
             public string AccessibleName =>
                 $"Nach {(IsUntagged ? "Einträgen ohne Schlagwort" : "Schlagwort " + Label)} filtern, {Count} Einträge";

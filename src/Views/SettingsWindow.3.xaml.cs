@@ -105,7 +105,7 @@ public partial class SettingsWindow
         }
     }
 
-    private void StopLevelTest(string? message)
+    private void StopLevelTest(string? message = null)
     {
         if (!_levelTestRunning) return;
         _levelTestRunning = false;
@@ -151,7 +151,7 @@ public partial class SettingsWindow
             OfflineModeHint.Text = "Fest eingeschaltet – durch die Datei offline.flag neben SpeakLord.exe.\n\nSpeakLord baut keine Verbindung auf, die diesen PC verlässt. Erlaubt sind nur KI-Dienste auf diesem PC.";
         RefreshUpdateStatus();
         DetectSelectionCheck.IsChecked = s.DetectSelection;
-        // Index 1 means CtrlC and every other index means CtrlOnly. This must match ApplyGeneral.
+        // Index 1 means CtrlC and every other index means CtrlInsert. This must match ApplyGeneral.
         CopyKeyCombo.SelectedIndex = s.SelectionCopyKey == SelectionCopyKey.CtrlC ? 1 : 0;
         ExcludedProcessesBox.Text = string.Join(", ", s.SelectionExcludedProcesses);
         RestoreClipboardCheck.IsChecked = s.RestoreClipboardAfterPaste;
@@ -196,7 +196,7 @@ public partial class SettingsWindow
         // While offline.flag forces offline mode, the stored user choice is left untouched.
         if (!NetworkGuard.ForcedByFile) s.OfflineMode = OfflineModeCheck.IsChecked == true;
         s.DetectSelection = DetectSelectionCheck.IsChecked == true;
-        s.SelectionCopyKey = CopyKeyCombo.SelectedIndex == 1 ? SelectionCopyKey.CtrlC : SelectionCopyKey.CtrlOnly;
+        s.SelectionCopyKey = CopyKeyCombo.SelectedIndex == 1 ? SelectionCopyKey.CtrlC : SelectionCopyKey.CtrlInsert;
         // Example: "a.exe; A.EXE,,\n b.exe" becomes [a.exe, b.exe]. Entries are trimmed, empty
         // ones dropped, and the first spelling of a case-insensitive duplicate is kept.
         s.SelectionExcludedProcesses = ExcludedProcessesBox.Text
@@ -449,9 +449,9 @@ public partial class SettingsWindow
     /// means all workflows.
     /// </summary>
     private string SelectedHistoryWorkflow() =>
-        HistoryFilterDictation?.IsChecked == true ? SessionWorkflows.Dictation
-        : HistoryFilterMeeting?.IsChecked == true ? SessionWorkflows.Meeting
-        : HistoryFilterEdit?.IsChecked == true ? SessionWorkflows.EditAssistant
+        HistoryFilterDictation?.IsChecked == true ? Workflows.Dictation
+        : HistoryFilterMeeting?.IsChecked == true ? Workflows.Meeting
+        : HistoryFilterEdit?.IsChecked == true ? Workflows.Edit
         : null;
 
     private void HistoryFilter_Changed(object sender, RoutedEventArgs e)
@@ -475,7 +475,7 @@ public partial class SettingsWindow
 
         // Example: a height of 900 with fixed rows totalling 520 gives 380, floored and then
         // clamped between MinDetailTextHeight and PreferredDetailTextHeight.
-        var wanted = Math.Clamp(Math.Floor(HistoryDetail.ActualHeight - FixedRowsHeight(DetailTopBar) - FixedRowsHeight(PlayerRow) - FixedRowsHeight(DetailViewSwitch) - FixedRowsHeight(DetailActions) - FixedRowsHeight(DetailReprocess)), MinDetailTextHeight, PreferredDetailTextHeight);
+        var wanted = Math.Clamp(Math.Floor(HistoryDetail.ActualHeight - OuterHeight(DetailTopBar) - OuterHeight(PlayerRow) - OuterHeight(DetailViewSwitch) - OuterHeight(DetailActions) - OuterHeight(DetailReprocess)), MinDetailTextHeight, PreferredDetailTextHeight);
         // Zeile, in der die Transkript-Vorschau liegt.
         var row = HistoryDetail.RowDefinitions[Grid.GetRow((UIElement)DetailText.Parent)];
         // Differences under half a pixel are ignored, so rounding does not set MinHeight again and

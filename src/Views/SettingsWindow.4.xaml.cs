@@ -322,7 +322,7 @@ public partial class SettingsWindow : Window
         {
             // Session folders and Markdown files are kept, as the confirmation says. Each deleted
             // id also has its session voices cleared. Errors are only logged.
-            HistoryCleanup.Delete(_history!, candidates, deleteSessionFolders: false, removeSessionSpeakers: id => _speakers!.Profiles.ClearSession(id));
+            HistoryCleanup.Delete(_history!, candidates, includeMarkdown: false, clearSpeakers: id => _speakers!.Profiles.ClearSession(id));
         }
         catch (Exception ex) { SpeakLord.Infrastructure.Log.Error("Verlaufseintrag konnte nicht gelöscht werden.", ex); }
     }
@@ -519,8 +519,8 @@ public partial class SettingsWindow : Window
     private void RefreshImportState()
     {
         if (ImportStartButton == null) return;
-        // Error counts as idle, the same as Ready.
-        var idle = _orchestrator!.State is AppState.Ready or AppState.Error;
+        // Error counts as idle too.
+        var idle = _orchestrator!.State is AppState.Idle or AppState.Error;
         ImportStartButton.IsEnabled = _importPath != null && !_importRunning && idle;
         // There is no tooltip while the button is enabled or an import is running.
         ImportStartButton.ToolTip = ImportStartButton.IsEnabled || _importRunning ? null

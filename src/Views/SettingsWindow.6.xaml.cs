@@ -581,7 +581,7 @@ public partial class SettingsWindow : Window
         }
         // Playback stops and the selection is cleared before deleting, so neither still points at
         // a deleted entry.
-        StopPlayback(quiet: true);
+        StopPlayback(close: true);
         _selectedRecord = null;
         SpeakLord.Services.HistoryCleanup.Result result;
         try

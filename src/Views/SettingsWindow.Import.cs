@@ -401,6 +401,155 @@ public partial class SettingsWindow
         settings.LocalAi.CloudBeforeLocal = cloud;
     }
 
+    /// <summary>
+    /// Puts back what <see cref="RememberCloud"/> saved, for the roles that run on this PC now; their
+    /// keys come from the keys remembered per provider. Without a snapshot those roles get the
+    /// endpoints of a new installation.
+    /// </summary>
+    internal static void RestoreCloud(AppSettings settings, CloudSelection? cloud)
+    {
+        if (cloud is null)
+        {
+            var fresh = new AppSettings();
+            RememberCloud(fresh);
+            cloud = fresh.LocalAi.CloudBeforeLocal!;
+        }
+
+        if (LocalAi.RoleOf(settings.Stt).HasValue)
+        {
+            settings.Stt.ProviderPreset = cloud.SttPreset;
+            settings.Stt.BaseUrl = cloud.SttBaseUrl;
+            settings.Stt.ModelName = cloud.SttModel;
+            settings.Stt.TransportMode = cloud.SttTransport;
+            settings.Stt.ApiKey = settings.ProviderKeys.GetValueOrDefault(cloud.SttPreset, string.Empty);
+        }
+
+        if (LocalAi.RoleOf(settings.Llm).HasValue)
+        {
+            settings.Llm.ProviderPreset = cloud.LlmPreset;
+            settings.Llm.BaseUrl = cloud.LlmBaseUrl;
+            settings.Llm.ModelName = cloud.LlmModel;
+            settings.Llm.Temperature = cloud.LlmTemperature;
+            settings.Llm.ApiKey = settings.ProviderKeys.GetValueOrDefault(cloud.LlmPreset, string.Empty);
+        }
+    }
+
+    /// <summary>
+    /// Switches transcription and text editing to the AI on this PC. What is missing – with
+    /// <paramref name="startInstall"/> also what the catalog has newer – is downloaded first: the
+    /// size is shown and confirmed, the download shows its progress, can be cancelled and resumes
+    /// at the same place the next time. The cloud choice is remembered for the way back.
+    /// </summary>
+    private async Task GoOfflineAsync(bool startInstall)
+    {
+        if (_localAiInstallCts != null)
+        {
+            return;
+        }
+
+        var cts = _localAiInstallCts = new CancellationTokenSource();
+        // Disables the setup card's offline button while this runs.
+        RefreshAiSetupCard();
+        var layout = LocalAiLayout.Resolve();
+        try
+        {
+            var vramGb = DetectVramGb();
+            var downloaded = false;
+            var ready = File.Exists(layout.LlamaServer)
+                        && (File.Exists(layout.WhisperCpuServer) || File.Exists(layout.WhisperCudaServer))
+                        && layout.Models(LocalAiRole.Transcription).Count > 0 && layout.Models(LocalAiRole.Text).Count > 0;
+            if (!ready || startInstall)
+            {
+                LocalAiStatusLine("Prüfe, was für diesen PC zu laden ist…");
+                var catalog = await LocalAiInstaller.Create().LoadCatalogAsync(LocalAiInstaller.CatalogUrl, cts.Token);
+                var items = LocalAiInstaller.Plan(catalog, LocalAiInstaller.LoadInstalled(layout),
+                    LocalAiInstaller.Choose(catalog, vramGb), Updates.UpdateService.InstalledVersion);
+                // The speaker models come along unless their own download is already running.
+                var speakerModels = !SpeakerModels.AreInstalled && _downloadCts == null;
+                long aiBytes = items.Sum(i => i.Size);
+                var total = aiBytes + (speakerModels ? SpeakerModels.TotalBytes : 0);
+                if (total > 0)
+                {
+                    var titles = items.Select(i => i.Title).Concat(speakerModels ? ["Sprecher-Erkennung"] : []);
+                    if (MessageBox.Show(this,
+                            "Für die KI auf diesem PC lädt SpeakLord jetzt " + FormatSize(total) + " herunter:\n\n• "
+                            + string.Join("\n• ", titles)
+                            + "\n\nBei 100 Mbit/s dauert das " + EstimateDuration(total, 100) + ". Ein abgebrochener Download geht "
+                            + "beim nächsten Mal an derselben Stelle weiter. Danach verlassen Aufnahmen und Texte diesen PC nicht mehr."
+                            + "\n\nJetzt herunterladen?",
+                            "KI für diesen PC laden", MessageBoxButton.OKCancel, MessageBoxImage.Question,
+                            MessageBoxResult.OK) != MessageBoxResult.OK)
+                    {
+                        LocalAiStatusLine(string.Empty);
+                        return;
+                    }
+
+                    LocalAiStatus.Text = DownloadingStatus;
+                    LocalAiStatusLine(string.Empty);
+                    LocalAiProgressBar.Value = 0;
+                    LocalAiProgressPercent.Text = "0 %";
+                    LocalAiProgressText.Text = string.Empty;
+                    LocalAiProgressPanel.Visibility = Visibility.Visible;
+                    var meter = new DownloadMeter();
+                    void Show(InstallProgress p)
+                    {
+                        var fraction = p.Total > 0 ? Math.Clamp(p.Done / (double)p.Total, 0, 1) : 0;
+                        LocalAiProgressBar.Value = fraction;
+                        LocalAiProgressPercent.Text = $"{fraction * 100:0} %";
+                        LocalAiProgressText.Text = p.Title + " · " + DescribeDownload(p.Done, p.Total, meter.Sample(p.Done));
+                    }
+
+                    // Running servers hold the files that are about to be replaced.
+                    _localAi?.Stop(LocalAiRole.Text);
+                    _localAi?.Stop(LocalAiRole.Transcription);
+                    await LocalAiInstaller.Create().InstallAsync(layout, items,
+                        new LatestOnUi<InstallProgress>(Dispatcher, p => Show(p with { Total = total })), cts.Token);
+                    if (speakerModels)
+                    {
+                        await SpeakerModels.DownloadAsync(new LatestOnUi<long>(Dispatcher,
+                            done => Show(new InstallProgress("Sprecher-Erkennung", aiBytes + done, total))), cts.Token);
+                    }
+                    downloaded = true;
+                }
+            }
+
+            // Pending edits are saved first, so a later save of the old page state cannot undo
+            // the switch.
+            FlushSave();
+            var settings = _storage.Settings;
+            RememberCloud(settings);
+            if (!LocalAi.ApplyAsDefault(settings, layout, vramGb))
+            {
+                LocalAiStatusLine("Für die KI auf diesem PC fehlen noch Programme oder Modelle – der Katalog bietet für diesen PC keine an.", false);
+                return;
+            }
+
+            _storage.SaveSettings();
+            Log.Info("Umgestellt auf die KI auf diesem PC.");
+            ReloadApiPage();
+            LocalAiStatusLine(startInstall && !downloaded ? "✓ Die KI auf diesem PC ist auf dem neuesten Stand." : "✓ Die KI läuft jetzt auf diesem PC.", true);
+        }
+        catch (OperationCanceledException)
+        {
+            LocalAiStatusLine("Download angehalten – beim nächsten Wechsel auf „Offline“ geht es an derselben Stelle weiter.", false);
+        }
+        catch (Exception ex)
+        {
+            Log.Error("Die KI für diesen PC ließ sich nicht einrichten.", ex);
+            LocalAiStatusLine("Die KI für diesen PC ließ sich nicht laden: " + ex.Message, false);
+        }
+        finally
+        {
+            cts.Dispose();
+            _localAiInstallCts = null;
+            LocalAiProgressPanel.Visibility = Visibility.Collapsed;
+            RefreshLocalAiCard();
+            RefreshAiSetupCard();
+            UpdateSpeakerModelStatus();
+            UpdateModeModelsWarning();
+        }
+    }
+
     private void ReloadApiPage()
     {
         // The previous value is restored rather than set to false, so a reload during loading does

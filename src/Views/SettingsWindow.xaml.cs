@@ -157,7 +157,7 @@ public partial class SettingsWindow : Window
         // For the local provider, models come from the local AI layout rather than the preset's
         // fixed list.
         if (preset.Id == "local")
-            return LocalAiLayout.Resolve().Models(stt ? LocalAiRole.Stt : LocalAiRole.Llm).ToList();
+            return LocalAiLayout.Resolve().Models(stt ? LocalAiRole.Transcription : LocalAiRole.Text).ToList();
         return (stt ? preset.SttModels : preset.LlmModels).ToList();
     }
 
