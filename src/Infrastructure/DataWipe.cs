@@ -29,7 +29,7 @@ public static class DataWipe
     public const string Argument = "--wipe-data";
 
     private static readonly string[] OwnDataEntries =
-        ["settings.json", "modes.json", "history.db", "history.db-wal", "history.db-shm", "audio", "logs", "speakers", "models", "updates", "local-ai"];
+        ["settings.json", "modes.json", "history.db", "history.db-wal", "history.db-shm", "audio", "logs", "speakers", "models", "updates", "local-ai", "Lizenzhinweise.txt"];
 
     private static readonly string[] OwnLocalAiEntries = ["runtime", "models", "installed.json"];
 
