@@ -57,13 +57,6 @@ public sealed class TrayService : IDisposable
         _bold = new Font(_menu.Font, System.Drawing.FontStyle.Bold);
         _menu.Opening += (_, _) => RebuildMenu();
         _icon = new NotifyIcon { ContextMenuStrip = _menu };
-        _icon.MouseClick += (_, e) =>
-        {
-            if (e.Button == MouseButtons.Left)
-            {
-                ToggleMenu();
-            }
-        };
         RefreshIcon();
         _icon.Visible = true;
 
