@@ -22,8 +22,8 @@ public static class EasterEgg
         /// <summary>True when this key completes the sequence.</summary>
         public bool Push(Key key)
         {
-            // A wrong key may itself start the sequence again.
-            _position = key == Sequence[_position] ? _position + 1 : key == Sequence[0] ? 1 : 0;
+            // A wrong key may itself start the sequence again; a third ↑ keeps the two before it.
+            _position = key == Sequence[_position] ? _position + 1 : key == Sequence[0] ? (_position == 2 ? 2 : 1) : 0;
             if (_position < Sequence.Length) return false;
             _position = 0;
             return true;

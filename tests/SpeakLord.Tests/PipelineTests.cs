@@ -21,10 +21,11 @@ public class PipelineTests(AiStandIn aiStandIn) : IClassFixture<AiStandIn>
     private readonly Screen _screen = new();
     private StorageService _storage = null!;
     private HistoryStore _history = null!;
+    private string _dataDir = null!;
 
     private OrchestratorService Compose()
     {
-        _storage = new StorageService(TestEnvironment.NewFolder());
+        _storage = new StorageService(_dataDir = TestEnvironment.NewFolder());
         var s = _storage.Settings;
         foreach (var (config, model) in new (ApiEndpointConfig, string)[] { (s.Stt, "whisper-1"), (s.Llm, "gpt-4o-mini") })
             (config.ProviderPreset, config.BaseUrl, config.ModelName) = ("custom", aiStandIn.BaseUrl, model);
@@ -76,6 +77,23 @@ public class PipelineTests(AiStandIn aiStandIn) : IClassFixture<AiStandIn>
         Assert.Contains(saved.ResultText, note);
         Assert.DoesNotContain("Alter Text.", note);
         Assert.Equal(AppState.Idle, orchestrator.State);
+    }
+
+    [Fact]
+    public void The_meeting_mode_remembers_the_mode_before_it_until_another_mode_is_chosen()
+    {
+        var orchestrator = Compose();
+        orchestrator.SelectMode("raw");
+        Assert.Equal("raw", new StorageService(_dataDir).GetActiveMode().Id);
+        orchestrator.SelectMode("meeting");
+
+        var reloaded = new StorageService(_dataDir);
+        Assert.Equal(("meeting", "raw"), (reloaded.GetActiveMode().Id, reloaded.Settings.ModeBeforeMeetingId));
+        Assert.Equal(["raw", "meeting"], _screen.ActiveModes);
+
+        orchestrator.SelectMode("clean");
+        reloaded = new StorageService(_dataDir);
+        Assert.Equal(("clean", null), (reloaded.GetActiveMode().Id, reloaded.Settings.ModeBeforeMeetingId));
     }
 
     [Fact]
@@ -239,7 +257,8 @@ public class PipelineTests(AiStandIn aiStandIn) : IClassFixture<AiStandIn>
         public void ShowRecording(IReadOnlyList<VoiceMode> modes, string activeModeId, string sourceLabel) { }
         public void SetSourceLabel(string sourceLabel) { }
         public void SetEditContext(int? characterCount) { }
-        public void SetActiveMode(string modeId) { }
+        public List<string> ActiveModes { get; } = [];
+        public void SetActiveMode(string modeId) => ActiveModes.Add(modeId);
         public void ShowCancelConfirmation() { }
         public void ShowProcessing(string status) { }
         public void SetProgress(double? fraction) { }

@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using SpeakLord.Infrastructure;
+using SpeakLord.Models;
 using SpeakLord.Services;
 
 namespace SpeakLord.Tests;
@@ -75,6 +76,24 @@ public class ShellTests
 
         File.Delete(planFile);
         Assert.Null(DataWipe.ReadPlan(planFile));
+    }
+
+    [Fact]
+    public void Theme_follows_the_choice_and_the_mic_drop_fires_on_the_phrase_and_on_quick_clicks()
+    {
+        Assert.Equal((true, false, true, false),
+            (ThemeService.ResolveLight(AppTheme.Light, false), ThemeService.ResolveLight(AppTheme.Dark, true),
+             ThemeService.ResolveLight(AppTheme.System, true), ThemeService.ResolveLight(AppTheme.System, false)));
+
+        Assert.True(EasterEgg.IsMicDrop(" Mic-Drop! "));
+        Assert.False(EasterEgg.IsMicDrop("Und dann kam der Mic Drop."));
+
+        // The settings window's logo: five clicks, each within 450 ms of the one before.
+        var start = new DateTime(2026, 12, 14, 12, 0, 0, DateTimeKind.Utc);
+        var quick = new EasterEgg.ClickCounter(5, TimeSpan.FromMilliseconds(450));
+        Assert.Equal([false, false, false, false, true], Enumerable.Range(0, 5).Select(i => quick.Push(start.AddMilliseconds(400 * i))));
+        var paused = new EasterEgg.ClickCounter(5, TimeSpan.FromMilliseconds(450));
+        Assert.DoesNotContain(true, new[] { 0, 400, 800, 3000, 3400 }.Select(ms => paused.Push(start.AddMilliseconds(ms))).ToList());
     }
 
     /// <summary>The instance that wrote the plan has ended by the time the helper runs.</summary>
