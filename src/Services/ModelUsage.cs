@@ -37,7 +37,7 @@ public sealed class ModelUsage
         configured = configured.Trim();
         var models = Models;
         // With no models recorded this also returns the configured name.
-        if (!UsedFallback(configured)) return configured;
+        if (!models.Any(m => !m.Equals(configured, StringComparison.OrdinalIgnoreCase))) return configured;
         // A single substitute reads "other (statt configured)"; several models are joined with " +
         // ", including the configured one only if it answered.
         if (models.Count == 1) return $"{models[0]} (statt {configured})";

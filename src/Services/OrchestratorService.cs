@@ -1240,7 +1240,7 @@ public sealed class OrchestratorService
 
             // The easter egg only applies to a fresh live dictation. Edits, re-transcriptions,
             // imports and history runs are never thrown away by it.
-            if (freshlyTranscribed && !session.IsEdit && !session.Retranscribe && !session.Imported && EasterEgg.IsMicDrop(transcript))
+            if (freshlyTranscribed && !session.IsEdit && !session.Retranscribe && !session.Imported && !session.FromHistory && EasterEgg.IsMicDrop(transcript))
             {
                 TryDelete(session.WavPath);
                 if (session.RecordId != 0) _history.Delete(session.RecordId);

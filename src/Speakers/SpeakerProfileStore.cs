@@ -348,8 +348,7 @@ public sealed class SpeakerProfileStore
             cmd.Parameters.AddWithValue("$id", id);
             cmd.ExecuteNonQuery();
         }
-        // Renaming always discards the stored clip of this voice.
-        DeleteClip(id);
+        // A named voice keeps its stored clip.
         Changed?.Invoke();
     }
 

@@ -211,7 +211,8 @@ public partial class SettingsWindow : Window {
 
         /// <summary>
         /// Applies a store change and then rewrites the Markdown files of the returned sessions.
-        /// The result is the number of files that could not be updated, not the number changed.
+        /// The result is the number of files that could not be updated, not the number changed, or
+        /// -1 when the change itself failed.
         /// </summary>
         private int Run(Func<List<long>> change)
         {
@@ -222,7 +223,7 @@ public partial class SettingsWindow : Window {
             } catch (Exception ex) {
                 Log.Warn("Schlagwort konnte nicht geändert werden.", ex);
                 MessageBox.Show(this, "Das ging nicht: " + ex.Message, "SpeakLord", MessageBoxButton.OK, MessageBoxImage.Warning);
-                return 0;
+                return -1;
             } finally {
                 // Runs on success and on failure, so the cursor is always reset and the list is
                 // reloaded from the store in either case.
@@ -233,10 +234,11 @@ public partial class SettingsWindow : Window {
 
         /// <summary>
         /// failedFiles greater than zero turns the success line into a warning that points to the
-        /// log.
+        /// log. A failed change (-1) clears the line, as its message box has already said so.
         /// </summary>
         private void ShowResult(string message, int failedFiles)
         {
+            if (failedFiles < 0) { ResultText.Text = string.Empty; return; }
             ResultText.Text = failedFiles == 0
                 ? message
                 : $"{message} {failedFiles} Markdown-Datei(en) ließen sich nicht anpassen (gesperrt?) – Details im Protokoll.";

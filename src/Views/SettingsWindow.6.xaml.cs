@@ -472,6 +472,8 @@ public partial class SettingsWindow : Window
         {
             Log.Warn("Schlagwörter für mehrere Einträge konnten nicht gespeichert werden.", ex);
         }
+        // Reloads the list, the chips and the detail pane's record, so they show the added tags.
+        _ = LoadHistoryAsync();
     }
 
     private void ManageTags_Click(object sender, RoutedEventArgs e)

@@ -87,6 +87,7 @@ public sealed class SpeakerTests
 
         Assert.Equal("Anna", service.Rename(a, " Anna "));
         AssertSaved($"Anna: eins\nSprecher {b}: zwei\nAnna: drei\nSprecher {b}: vier");
+        Assert.True(File.Exists(SpeakerProfileStore.ClipPath(a)));
 
         // The same name in other case: the second voice joins the first and takes its spelling.
         Assert.Equal("Anna", service.Rename(b, "anna"));
