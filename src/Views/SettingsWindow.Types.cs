@@ -257,5 +257,55 @@ public partial class SettingsWindow : Window
             => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
     }
 
+    internal enum EndpointFix {
+        None,
+        MoveClaudeToLlm,
+        CorrectBaseUrl,
+        SwitchProvider
+    }
+
+    internal enum RawViewSwitch {
+        Keep,
+        ShowRaw,
+        BackToResult
+    }
+
+    /// <summary>Eine Zeile des Schlagwort-Filters: eines der auswählbaren Schlagwörter oder der Sammeleintrag für Schlagwortlose.</summary>
+    public sealed partial record TagFilterItem {
+        public int Count { get; init; } = Count;
+
+        public bool IsActive { get; init; } = IsActive;
+
+        public bool IsUntagged { get; init; } = IsUntagged;
+
+        public string AccessibleName =>
+            $"Nach {(IsUntagged ? "Einträgen ohne Schlagwort" : "Schlagwort " + Label)} filtern, {Count} Einträge";
+
+        /// <summary>„Nur mit diesem Filter anzeigen“ im Kontextmenü einer Zeile.</summary>
+        public string ShowOnlyHeader => IsUntagged
+            ? "Nur Einträge ohne Schlagwort anzeigen"
+            : "Nur „" + Label + "“ anzeigen";
+
+        /// <summary>„… löschen …“ im Kontextmenü einer Zeile.</summary>
+        public string DeleteEntriesHeader => (Count == 1 ? "Den Eintrag" : $"Alle {Count} Einträge")
+            + (IsUntagged ? " ohne Schlagwort löschen…" : " mit „" + Label + "“ löschen…");
+
+        /// <summary>„Schlagwort … entfernen …“ im Kontextmenü einer Zeile – die Einträge selbst bleiben.</summary>
+        public string RemoveTagHeader => "Schlagwort „" + Label + "“ entfernen (Einträge bleiben)…";
+
+        /// <summary>
+        /// The untagged row has no tag to remove, so the action is hidden there.
+        /// </summary>
+        public Visibility RemoveTagVisibility =>
+            IsUntagged ? Visibility.Collapsed : Visibility.Visible;
+    }
+
+    /// <summary>Ein Schlagwort am Eintrag.</summary>
+    public sealed record DetailTagItem(string Name, bool IsMain) {
+        public string ToolTip => IsMain
+            ? "Haupt-Schlagwort: bestimmt den Unterordner der Markdown-Datei"
+            : "Rechtsklick: als Haupt-Schlagwort festlegen";
+    }
+
     public sealed partial record TagFilterItem(string Label, int Count, bool IsActive, bool IsUntagged);
 }
