@@ -176,14 +176,14 @@ public partial class App : Application, INotifier
         _hud.RetryPricierRequested += () => orchestrator.RetryCurrent(true);
         _hud.EditDismissed += orchestrator.DismissEditContext;
         _hud.ModeSelected += orchestrator.SelectMode;
-        _hud.SettingsRequested += () => ShowSettings(page: 2);
+        _hud.SettingsRequested += () => ShowSettings(page: SettingsPages.Api);
 
         hotkeys.TogglePressed += () => orchestrator.Toggle(true);
         hotkeys.EscapePressed += orchestrator.RequestCancel;
 
         _tray = _services.GetRequiredService<TrayService>();
         _tray.SettingsRequested += () => ShowSettings();
-        _tray.SetupAiRequested += () => ShowSettings(page: 2);
+        _tray.SetupAiRequested += () => ShowSettings(page: SettingsPages.Api);
         _tray.ImportRequested += BrowseImport;
         _tray.CopyLastResultRequested += CopyLastResult;
         _tray.ExitRequested += ExitApplication;
@@ -209,7 +209,7 @@ public partial class App : Application, INotifier
         {
             _startupNoticeShown = true; // the conflict notice below says the same thing at least as well
             ShowInfo("Tastenkombination nicht verfügbar", hotkeyError +
-                     " Bitte in den Einstellungen eine andere Kombination wählen.", settingsPage: 3);
+                     " Bitte in den Einstellungen eine andere Kombination wählen.", settingsPage: SettingsPages.General);
         }
 
         var speakerProfiles = _services.GetRequiredService<SpeakerProfileStore>();
@@ -252,7 +252,7 @@ public partial class App : Application, INotifier
                           "ist. Das geht gleich hier im Fenster: online mit API-Key oder offline auf diesem PC."
                         : $"Mit {storage.Settings.Hotkey} startest und stoppst du die Aufnahme.",
                     TimeSpan.FromSeconds(20),
-                    ("Einstellungen öffnen", true, new Action(() => ShowSettings(page: 2))));
+                    ("Einstellungen öffnen", true, new Action(() => ShowSettings(page: SettingsPages.Api))));
             }
         }
     }
@@ -330,7 +330,7 @@ public partial class App : Application, INotifier
             "Neue Fassung der lokalen KI",
             message,
             TimeSpan.FromSeconds(25),
-            ("Einstellungen öffnen", true, new Action(() => ShowSettings(page: 2))),
+            ("Einstellungen öffnen", true, new Action(() => ShowSettings(page: SettingsPages.Api))),
             ("Später", false, () => { })));
     }
 
@@ -392,7 +392,7 @@ public partial class App : Application, INotifier
                         $"Update auf Version {latest.Version} nicht möglich",
                         updates.LastError ?? string.Empty,
                         TimeSpan.FromSeconds(25),
-                        ("Einstellungen öffnen", true, new Action(() => ShowSettings(page: 3))));
+                        ("Einstellungen öffnen", true, new Action(() => ShowSettings(page: SettingsPages.General))));
                 }
 
                 break;
@@ -495,7 +495,7 @@ public partial class App : Application, INotifier
         {
             ShowInfo("Update nicht installiert",
                 (error.Length > 0 ? error : "Die neue Version konnte nicht eingerichtet werden.") +
-                " SpeakLord läuft unverändert weiter.", settingsPage: 3);
+                " SpeakLord läuft unverändert weiter.", settingsPage: SettingsPages.General);
             return;
         }
         // Exits only after staging succeeded; on failure the app keeps running unchanged.
@@ -838,8 +838,8 @@ public partial class App : Application, INotifier
         // be hidden behind the (short-lived) start-up toast.
         if (startupStorage.LoadWarning is { } settingsWarning)
         {
-            // A reset opens settings page 2; a mere load warning opens page 0.
-            int resetPage = startupStorage.SettingsWereReset ? 2 : 0;
+            // A reset opens the API page; a mere load warning opens the modes page.
+            int resetPage = startupStorage.SettingsWereReset ? SettingsPages.Api : SettingsPages.Modes;
             ToastWindow.Show("Einstellungen zurückgesetzt",
                 settingsWarning + (_hotkeyRegistered ? string.Empty : " Außerdem ist die Tastenkombination belegt."),
                 TimeSpan.FromSeconds(40),
@@ -866,7 +866,7 @@ public partial class App : Application, INotifier
         // Deferred so the first-run notice (see Compose) has a chance to be read first.
         if (_openAiSetupOnStart && command is null)
         {
-            ShowSettings(page: 2);
+            ShowSettings(page: SettingsPages.Api);
             return;
         }
 
@@ -961,14 +961,14 @@ public partial class App : Application, INotifier
     /// <summary>Tray "Datei importieren…": the file picker lives in the settings window ("Import" page).</summary>
     private void BrowseImport()
     {
-        ShowSettings(page: 6);
+        ShowSettings(page: SettingsPages.Import);
         // ShowSettings creates no window when _services is null, hence the null check.
         _settingsWindow?.BrowseImportFile();
     }
 
     private void StartImport(string path)
     {
-        ShowSettings(page: 6);
+        ShowSettings(page: SettingsPages.Import);
         _settingsWindow?.StartImport(path);
     }
 
@@ -982,7 +982,7 @@ public partial class App : Application, INotifier
             long recordId = record.Id;
             actions.Add(("Namen zuweisen", true, () =>
             {
-                ShowSettings(page: 5);
+                ShowSettings(page: SettingsPages.History);
                 _settingsWindow?.ShowRecordInHistory(recordId, showSpeakers: true);
             }));
         }
@@ -1001,7 +1001,7 @@ public partial class App : Application, INotifier
         // Fills up to two actions. With none, "Verlauf öffnen" becomes the primary one.
         if (actions.Count < 2)
         {
-            actions.Add(("Verlauf öffnen", actions.Count == 0, () => ShowSettings(page: 5)));
+            actions.Add(("Verlauf öffnen", actions.Count == 0, () => ShowSettings(page: SettingsPages.History)));
         }
         ToastWindow.Show(title, message,
             TimeSpan.FromSeconds(unnamedSpeakers > 0 ? 30 : 14), actions.ToArray());
@@ -1025,7 +1025,7 @@ public partial class App : Application, INotifier
         => ToastWindow.Show(title, message, TimeSpan.FromSeconds(25),
             ("Jetzt herunterladen", true, new Action(() =>
             {
-                ShowSettings(page: 2);
+                ShowSettings(page: SettingsPages.Api);
                 _settingsWindow?.StartSpeakerModelDownload();
             })),
             ("Später", false, () => { }));

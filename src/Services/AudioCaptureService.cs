@@ -341,7 +341,7 @@ public sealed class AudioCaptureService : IDisposable
             // True when a silence stream already ran before this call. On failure only a stream
             // started by this call's CreateLoopback is stopped; an existing one keeps driving the
             // running loopback.
-            bool createdSilence = _silencePlayer is not null;
+            bool hadSilenceStream = _silencePlayer is not null;
 
             try
             {
@@ -356,7 +356,7 @@ public sealed class AudioCaptureService : IDisposable
             catch
             {
                 Discard(additions);
-                if (!createdSilence)
+                if (!hadSilenceStream)
                     StopSilenceStream();
                 throw;
             }

@@ -22,7 +22,7 @@ public sealed class AudioImportService
     public static string DialogFilter =>
         "Audio- und Videodateien|" + string.Join(";", Extensions.Select(e => "*" + e)) + "|Alle Dateien|*.*";
 
-    private const int SampleRate = 16_000;
+    private const int SampleRate = AudioCaptureService.TargetSampleRate;
 
     public AudioFileInfo Probe(string sourcePath)
     {

@@ -18,7 +18,7 @@ public sealed class AudioProcessingService
 
     private const int AacTargetBitrate = 48_000;
     private const int Mp3TargetBitrate = 32_000;
-    private const int SampleRate = 16_000;
+    private const int SampleRate = AudioCaptureService.TargetSampleRate;
 
     private static readonly object MfGate = new();
     private static bool _mfStarted;
@@ -93,8 +93,8 @@ public sealed class AudioProcessingService
             // Sample rates are tried in the order listed. The first one for which Media Foundation
             // reports any mono bitrate wins.
             return mode == Models.SttTransportMode.Standard
-                ? Pick(AudioSubtypes.MFAudioFormat_AAC, "m4a", AacTargetBitrate, 44_100, AacTargetBitrate, Mp3TargetBitrate, 16_000)
-                : Pick(AudioSubtypes.MFAudioFormat_MP3, "mp3", Mp3TargetBitrate, 16_000, 24_000, Mp3TargetBitrate, 44_100);
+                ? Pick(AudioSubtypes.MFAudioFormat_AAC, "m4a", AacTargetBitrate, 44_100, 48_000, 32_000, SampleRate)
+                : Pick(AudioSubtypes.MFAudioFormat_MP3, "mp3", Mp3TargetBitrate, SampleRate, 24_000, 32_000, 44_100);
         }
         catch (Exception ex)
         {
@@ -114,8 +114,8 @@ public sealed class AudioProcessingService
             if (bitrates.Length == 0) continue;
             // Takes the smallest offered bitrate at or above the target, else the highest offered.
             // Example: offers {32,000, 64,000, 96,000} with target 48,000 give 64,000.
-            var at = bitrates.Where(b => b >= targetBitrate).DefaultIfEmpty(0).Min();
-            var bitrate = at > 0 ? at : bitrates.Max();
+            var atOrAbove = bitrates.Where(b => b >= targetBitrate).DefaultIfEmpty(0).Min();
+            var bitrate = atOrAbove > 0 ? atOrAbove : bitrates.Max();
             return new EncoderChoice(subtype, format, sampleRate, bitrate);
         }
 
@@ -363,25 +363,24 @@ public sealed class AudioProcessingService
                 energies[w] = sum;
             }
 
-            const int searchWindows = windowsPerSearchSpan;
-            var bestStart = windowCount - searchWindows;
+            var bestStart = windowCount - windowsPerSearchSpan;
             var bestEnergy = double.MaxValue;
             double running = 0;
             for (var w = 0; w < windowCount; w++)
             {
                 running += energies[w];
-                if (w >= searchWindows) running -= energies[w - searchWindows];
+                if (w >= windowsPerSearchSpan) running -= energies[w - windowsPerSearchSpan];
                 // "<=" lets later spans win ties, which puts the cut nearer the hard end.
-                if (w >= searchWindows - 1 && running <= bestEnergy)
+                if (w >= windowsPerSearchSpan - 1 && running <= bestEnergy)
                 {
                     bestEnergy = running;
-                    bestStart = w - searchWindows + 1;
+                    bestStart = w - windowsPerSearchSpan + 1;
                 }
             }
 
             // Returns the middle of the quietest 400 ms span. Example: bestStart 10 gives from +
             // 8,000 + 3,200 samples.
-            return from + bestStart * window + searchWindows * window / 2;
+            return from + bestStart * window + windowsPerSearchSpan * window / 2;
         }
         catch (Exception ex)
         {

@@ -1,5 +1,6 @@
 using System.IO;
 using SpeakLord.Infrastructure;
+using SpeakLord.Models;
 
 namespace SpeakLord.Services;
 
@@ -20,9 +21,9 @@ public static class HistoryCleanup
     {
         var kind = workflow switch
         {
-            "diktat" => "alle Diktate",
-            "meeting" => "alle Meetings",
-            "edit" => "alle Edits",
+            Workflows.Dictation => "alle Diktate",
+            Workflows.Meeting => "alle Meetings",
+            Workflows.Edit => "alle Edits",
             _ => "alle Einträge"
         };
         var parts = new List<string>();
@@ -68,13 +69,13 @@ public static class HistoryCleanup
     /// Die Schlagwörter der betroffenen Sessions, die nicht zum Filter gehören (höchstens drei,
     /// ohne Dubletten), samt Zahl der Sessions, die solche weiteren Schlagwörter tragen.
     /// </summary>
-    public static (int Sessions, IReadOnlyList<string> Speakers) OtherTags(
+    public static (int Sessions, IReadOnlyList<string> Tags) OtherTags(
         IEnumerable<HistoryStore.DeletionCandidate> candidates, IReadOnlyCollection<string> filterTags)
     {
         // Filter tags and session tags are both compared through SessionTags.Key.
         var filtered = filterTags.Select(SessionTags.Key).ToHashSet();
         var sessions = 0;
-        var speakers = new List<string>();
+        var tags = new List<string>();
         var seen = new HashSet<string>();
         foreach (var candidate in candidates)
         {
@@ -88,13 +89,13 @@ public static class HistoryCleanup
             {
                 // The cap of three applies to the listed names only; every session with another
                 // tag is still counted.
-                if (speakers.Count < 3 && seen.Add(SessionTags.Key(tag)))
+                if (tags.Count < 3 && seen.Add(SessionTags.Key(tag)))
                 {
-                    speakers.Add(tag);
+                    tags.Add(tag);
                 }
             }
         }
-        return (sessions, speakers);
+        return (sessions, tags);
     }
 
     public static List<string> AudioFiles(IEnumerable<HistoryStore.DeletionCandidate> candidates)

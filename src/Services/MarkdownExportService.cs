@@ -4,7 +4,7 @@ using SpeakLord.Models;
 
 namespace SpeakLord.Services;
 
-/// <summary>Writes a session as an Obsidian-ready Markdown note with YAML frontmatter. (v3 spec §6)</summary>
+/// <summary>Writes a session as an Obsidian-ready Markdown note with YAML frontmatter.</summary>
 public sealed class MarkdownExportService
 {
     /// <summary>
@@ -20,7 +20,7 @@ public sealed class MarkdownExportService
 
     /// <summary>
     /// Writes the note into the export directory — or, when the record has a
-    /// main tag, into the subfolder named after that tag (v2.3.2).
+    /// main tag, into the subfolder named after that tag.
     /// </summary>
     public string Export(SessionRecord record)
         => Export(record, DirectoryFor(_storage.ExportDirectory, record.MainTag));
@@ -38,7 +38,7 @@ public sealed class MarkdownExportService
     }
 
     /// <summary>
-    /// Rewrites a finished note after its tags changed (v2.3.2 reclassification):
+    /// Rewrites a finished note after its tags changed:
     /// the <c>tags:</c> frontmatter line is replaced in place — the rest of the
     /// document, including a hand-edited body, is left untouched — and the file
     /// is moved into the subfolder that matches the new main tag.
@@ -130,10 +130,10 @@ public sealed class MarkdownExportService
         {
             // Keep the machine-written block together: tags travel with the
             // ai_generated flag instead of landing in whatever edit follows.
-            var flag = lines.FindIndex(1, close - 1, l => l.StartsWith("ai_generated:", StringComparison.Ordinal));
+            var aiGeneratedIndex = lines.FindIndex(1, close - 1, l => l.StartsWith("ai_generated:", StringComparison.Ordinal));
             // Inserted just above ai_generated, matching the order Render writes; without that
             // flag it goes right before the closing divider.
-            lines.Insert(flag >= 0 ? flag : close, replacement);
+            lines.Insert(aiGeneratedIndex >= 0 ? aiGeneratedIndex : close, replacement);
         }
 
         return string.Join(lineBreak, lines);
@@ -227,7 +227,7 @@ public sealed class MarkdownExportService
         sb.Append(Normalize(r.RawTranscript)).Append('\n');
 
         // The marked source text is only kept for edit sessions that actually captured one.
-        if (r.Workflow == "edit" && !string.IsNullOrEmpty(r.OriginalText))
+        if (r.Workflow == Workflows.Edit && !string.IsNullOrEmpty(r.OriginalText))
         {
             sb.Append("\n## Originaltext (Markierung)\n\n");
             sb.Append(Normalize(r.OriginalText)).Append('\n');
@@ -237,18 +237,18 @@ public sealed class MarkdownExportService
     }
 
     /// <summary>
-    /// The provenance callout in a saved note (v2.3.2 note hint): wording per
+    /// The provenance callout in a saved note: wording per
     /// session kind — plain transcription, a KI-written text, or an edit —
     /// always naming that an AI produced the note and asking for a check.
     /// </summary>
     internal static string AiNotice(SessionRecord r)
     {
-        var rework = string.IsNullOrEmpty(r.LlmModel)
+        var provenance = string.IsNullOrEmpty(r.LlmModel)
             ? "Dieses Transkript hat eine KI aus der Aufnahme geschrieben."
-            : r.Workflow == "edit"
+            : r.Workflow == Workflows.Edit
                 ? "Diesen Text hat eine KI nach deiner Anweisung umgeschrieben."
                 : "Diesen Text hat eine KI aus der Aufnahme geschrieben.";
-        return "**Mit KI erstellt.** " + rework + " Bitte vor dem Weitergeben prüfen – eine KI kann Fehler machen.";
+        return "**Mit KI erstellt.** " + provenance + " Bitte vor dem Weitergeben prüfen – eine KI kann Fehler machen.";
     }
 
     /// <summary>

@@ -3,7 +3,7 @@ namespace SpeakLord.Services;
 /// <summary>
 /// Collects the models that actually answered during one operation, so the
 /// result view and the Markdown note can say which model produced the text —
-/// especially when a pricier built-in fallback took over (v2.3.4).
+/// especially when a pricier built-in fallback took over.
 /// </summary>
 public sealed class ModelUsage
 {

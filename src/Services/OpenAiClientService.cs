@@ -284,8 +284,8 @@ namespace SpeakLord.Services
                     var raw = (o["word"] ?? o["text"])?.ToString().Trim();
                     if (string.IsNullOrEmpty(raw)) continue;
                     // Words without a numeric start are dropped. A missing end stays null.
-                    if (sn(o["start"]) is not { } start) continue;
-                    words.Add(new SpeakLord.Speakers.TimedText(start, sn(o["end"]), raw));
+                    if (ReadNumber(o["start"]) is not { } start) continue;
+                    words.Add(new SpeakLord.Speakers.TimedText(start, ReadNumber(o["end"]), raw));
                 }
 
             // Segment-Antwort als Rückfall: die Segmenttexte ergeben den Klartext, die Segmentgrenzen
@@ -298,8 +298,7 @@ namespace SpeakLord.Services
                     var raw = o["text"]?.ToString() ?? string.Empty;
                     var text = raw.Trim();
                     if (string.IsNullOrEmpty(text)) continue;
-                    if (sn(o["start"]) is not { } start) continue;
-                    double segmentStart = start;
+                    if (ReadNumber(o["start"]) is not { } start) continue;
                     // Ein an der Segmentgrenze getrenntes Wort wieder zusammenfügen: das Segment beginnt
                     // kleingeschrieben ohne Leerraum, das vorige endet auf Buchstabe oder Bindestrich.
                     if (segments.Count > 0 && raw.Length > 0 && !char.IsWhiteSpace(raw[0]) && char.IsLower(raw[0])
@@ -308,10 +307,10 @@ namespace SpeakLord.Services
                     {
                         // The merged segment keeps its own start and takes the new end, falling
                         // back to the old end when the new one is missing.
-                        segments[segments.Count - 1] = segments[segments.Count - 1] with { Text = prevText + text, End = sn(o["end"]) ?? segments[segments.Count - 1].End };
+                        segments[segments.Count - 1] = segments[segments.Count - 1] with { Text = prevText + text, End = ReadNumber(o["end"]) ?? segments[segments.Count - 1].End };
                         continue;
                     }
-                    segments.Add(new SpeakLord.Speakers.TimedText(segmentStart, sn(o["end"]), text));
+                    segments.Add(new SpeakLord.Speakers.TimedText(start, ReadNumber(o["end"]), text));
                 }
 
             // Preference order: words with plain-text spelling, then segments if no word carries
@@ -343,15 +342,15 @@ namespace SpeakLord.Services
             static string Bare(string s) => new string(s.Where(char.IsLetterOrDigit).Select(char.ToLowerInvariant).ToArray());
             // A null separator splits on any whitespace, so the plain text is compared token by
             // token.
-            var segments = fullText.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries);
-            if (segments.Length == 0) return null;
-            var spelled = new List<SpeakLord.Speakers.TimedText>(segments.Length);
+            var tokens = fullText.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries);
+            if (tokens.Length == 0) return null;
+            var spelled = new List<SpeakLord.Speakers.TimedText>(tokens.Length);
             int wordIndex = 0;
-            foreach (var segment in segments)
+            foreach (var token in tokens)
             {
                 // Bare keeps only letters and digits, lowercased. "New-York," and the words "new"
                 // + "york" both become "newyork".
-                string bare = Bare(segment);
+                string bare = Bare(token);
                 // Punctuation-only tokens, such as a standalone dash, are attached to the previous
                 // word with a space. At the very start they are dropped.
                 if (bare.Length == 0)
@@ -359,7 +358,7 @@ namespace SpeakLord.Services
                     if (spelled.Count > 0) // eigenständige Satzzeichen als Nachtrag ans Wort
                         spelled[spelled.Count - 1] = spelled[spelled.Count - 1] with
                         {
-                            Text = spelled[spelled.Count - 1].Text + " " + segment,
+                            Text = spelled[spelled.Count - 1].Text + " " + token,
                         };
                     continue;
                 }
@@ -375,7 +374,7 @@ namespace SpeakLord.Services
                 // The new entry spans from the first to the last gathered word. gathered == bare
                 // with a non-empty bare means at least one word was consumed, so wordIndex - 1 is
                 // valid.
-                spelled.Add(new SpeakLord.Speakers.TimedText(words[from].Start, words[wordIndex - 1].End, segment));
+                spelled.Add(new SpeakLord.Speakers.TimedText(words[from].Start, words[wordIndex - 1].End, token));
             }
             while (wordIndex < words.Count && Bare(words[wordIndex].Text).Length == 0) wordIndex++;
             return wordIndex == words.Count && spelled.Count > 0 ? spelled : null;
@@ -448,9 +447,9 @@ namespace SpeakLord.Services
         {
             // Lines left with only timestamps are dropped. Example: a line "[00:01] [KEINE
             // SPRACHE]" disappears completely.
-            if (!text.Contains("[KEINE SPRACHE]", StringComparison.OrdinalIgnoreCase)) return text;
+            if (!text.Contains(PromptBuilder.NoSpeechMarker, StringComparison.OrdinalIgnoreCase)) return text;
             var kept = text.ReplaceLineEndings("\n").Split('\n')
-                .Select(line => line.Replace("[KEINE SPRACHE]", string.Empty, StringComparison.OrdinalIgnoreCase))
+                .Select(line => line.Replace(PromptBuilder.NoSpeechMarker, string.Empty, StringComparison.OrdinalIgnoreCase))
                 .Where(line => SpeakLord.Speakers.SpeakerTranscript.StripTimestamps(line).Trim().Length > 0);
             return string.Join("\n", kept).Trim();
         }
@@ -843,7 +842,7 @@ namespace SpeakLord.Services
         {
             // The object from PrepareEndpoint lives for the whole call, across every round and
             // fallback, and is disposed only when SendAsync returns or throws.
-            using var probe = PrepareEndpoint == null ? null : await PrepareEndpoint(config, ct).ConfigureAwait(false);
+            using var lease = PrepareEndpoint == null ? null : await PrepareEndpoint(config, ct).ConfigureAwait(false);
             string primary = (config.ModelName ?? string.Empty).Trim();
             // With an invalid base URL the host is empty, and all such models share cooldown keys
             // beginning with "|".
@@ -1005,13 +1004,13 @@ namespace SpeakLord.Services
             string? hint = null;
             // The pricier-model hint is left out for 429, because a quota or rate limit is not
             // overload.
-            if (use is { } request && error.StatusCode != 429
-                && ModelFallbacks.HasWithheldSteps(config, request, mode))
+            if (use is { } modelUse && error.StatusCode != 429
+                && ModelFallbacks.HasWithheldSteps(config, modelUse, mode))
             {
-                string some = string.Join(", ", ModelFallbacks.Candidates(config, request)
+                string pricierModels = string.Join(", ", ModelFallbacks.Candidates(config, modelUse)
                     .Where(step => !ModelFallbacks.IsAllowed(step, mode)).Take(3)
                     .Select(step => step.Model + " (" + step.CostLabel + ")"));
-                hint = "Für diesen Versuch auch teurere Ausweichmodelle erlauben: " + some + ". Die Einstellung unter „KI / API“ bleibt unverändert.";
+                hint = "Für diesen Versuch auch teurere Ausweichmodelle erlauben: " + pricierModels + ". Die Einstellung unter „KI / API“ bleibt unverändert.";
                 summary += mode == FallbackMode.SlightlyPricier
                     ? " Unter „KI / API“ lässt sich erlauben, bei Überlastung auch auf deutlich teurere Modelle auszuweichen."
                     : " Unter „KI / API“ lässt sich erlauben, bei Überlastung auch auf teurere Modelle auszuweichen.";
@@ -1175,7 +1174,7 @@ namespace SpeakLord.Services
         };
 
         /// <summary>Liest eine Zahl aus einem JSON-Knoten; null, wenn es keine ist.</summary>
-        internal static double? sn(JsonNode? node) => node is JsonValue v && v.TryGetValue<double>(out var d) ? d : null;
+        internal static double? ReadNumber(JsonNode? node) => node is JsonValue v && v.TryGetValue<double>(out var d) ? d : null;
 
         private sealed record AttemptResult(JsonNode? Json, ApiException? Error, FailureKind Kind, TimeSpan? RetryAfter = null)
         {

@@ -24,7 +24,7 @@ public sealed class ApiException : Exception
 
     /// <summary>
     /// Short hint for the user when the configured model is priced above the
-    /// provider's built-in fallback (v2.3.4); rendered pink in the result view.
+    /// provider's built-in fallback; rendered pink in the result view.
     /// </summary>
     public string? PricierFallbackHint { get; init; }
 }

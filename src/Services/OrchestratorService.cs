@@ -301,7 +301,7 @@ public sealed class OrchestratorService
         {
             Notifier?.ShowInfo("Kein Meeting-Modus vorhanden",
                 "Lege unter „Modi“ einen Modus an und aktiviere dort „Meeting-Modus“.",
-                0);
+                SettingsPages.Modes);
             return;
         }
 
@@ -362,7 +362,7 @@ public sealed class OrchestratorService
         {
             Log.Warn("Aufnahmequelle konnte nicht gewechselt werden.", ex);
             Notifier?.ShowInfo("Audio-Quelle nicht umgestellt",
-                "Die Aufnahme läuft mit der bisherigen Quelle weiter. " + ex.Message, 1);
+                "Die Aufnahme läuft mit der bisherigen Quelle weiter. " + ex.Message, SettingsPages.Audio);
         }
         finally
         {
@@ -505,7 +505,7 @@ public sealed class OrchestratorService
                 "Damit SpeakLord deine Aufnahmen in Text verwandeln kann, braucht es eine KI. " +
                 "Trag unter „KI / API“ den API-Key eines Cloud-Anbieters ein – oder stell dort auf „Offline“, " +
                 "dann läuft die KI kostenlos auf diesem PC.",
-                2);
+                SettingsPages.Api);
             return;
         }
 
@@ -516,7 +516,7 @@ public sealed class OrchestratorService
             Notifier?.ShowInfo("API-Key für die KI-Bearbeitung fehlt",
                 $"Der Modus „{mode.Name}“ nutzt {ProviderPresets.DescribeProvider(_storage.Settings.Llm)}, dafür ist " +
                 $"noch kein API-Key hinterlegt. Tipp: „Konfiguration von STT übernehmen“ oder den Modus „Reines Transkript“ wählen.",
-                2);
+                SettingsPages.Api);
             return;
         }
 
@@ -564,7 +564,7 @@ public sealed class OrchestratorService
             _chimes.PlayError();
             Hud?.ShowHint("Aufnahme nicht möglich: " + ex.Message, isError: true);
             Notifier?.ShowInfo("Aufnahme nicht möglich", ex.Message +
-                " Unter „Audio“ lässt sich ein anderes Mikrofon oder eine andere Quelle wählen.", 1);
+                " Unter „Audio“ lässt sich ein anderes Mikrofon oder eine andere Quelle wählen.", SettingsPages.Audio);
             return;
         }
 
@@ -1320,7 +1320,7 @@ public sealed class OrchestratorService
                 catch (Exception ex) when (ex is not OperationCanceledException)
                 {
                     Log.Error("Markdown-Datei konnte nicht geschrieben werden.", ex);
-                    Notifier?.ShowInfo("Markdown-Export fehlgeschlagen", ex.Message, 3);
+                    Notifier?.ShowInfo("Markdown-Export fehlgeschlagen", ex.Message, SettingsPages.General);
                 }
             }
 
@@ -1449,7 +1449,7 @@ public sealed class OrchestratorService
                 Log.Warn("Die Transkription lieferte keine Zeitmarken – Sprecherzuordnung entfällt für diese Session.");
                 session.Speakers = null;
                 Notifier?.ShowInfo("Sprecher nicht zugeordnet",
-                    "Das gewählte Transkriptions-Modell liefert keine Zeitmarken. Das Transkript wurde ohne Sprechernamen erstellt.", 2);
+                    "Das gewählte Transkriptions-Modell liefert keine Zeitmarken. Das Transkript wurde ohne Sprechernamen erstellt.", SettingsPages.Api);
             }
 
             return string.Join(" ", parts);
@@ -1506,7 +1506,7 @@ public sealed class OrchestratorService
         catch (Exception ex)
         {
             Log.Error("Sprecher-Erkennung fehlgeschlagen – weiter ohne Sprecherzuordnung.", ex);
-            Notifier?.ShowInfo("Sprecher-Erkennung fehlgeschlagen", ex.Message, 2);
+            Notifier?.ShowInfo("Sprecher-Erkennung fehlgeschlagen", ex.Message, SettingsPages.Api);
             return null;
         }
     }
@@ -1539,7 +1539,7 @@ public sealed class OrchestratorService
     private async Task<DeliveryFeedback> DeliverAsync(Session session, SessionRecord record, string result)
     {
         var mode = session.Mode;
-        var isMeeting = record.Workflow == "meeting";
+        var isMeeting = record.Workflow == Workflows.Meeting;
         var speakers = session.Speakers;
         var unnamed = speakers?.Unnamed ?? 0;
 
@@ -1611,10 +1611,10 @@ public sealed class OrchestratorService
         // An edit always counts as "edit". Imports, meeting mode or at least 10 minutes make a
         // "meeting", and anything else is "diktat".
         var workflow = session.IsEdit
-            ? "edit"
+            ? Workflows.Edit
             : session.Imported || session.Mode.MeetingMode || session.Duration >= MeetingDurationThreshold
-                ? "meeting"
-                : "diktat";
+                ? Workflows.Meeting
+                : Workflows.Dictation;
 
         return new SessionRecord
         {
@@ -1652,7 +1652,7 @@ public sealed class OrchestratorService
 
             if (session.Speakers is not null)
             {
-                var changes = _speakers.CompleteSession(session.Speakers, record.Id, session.Imported ? 0.25 : 1d);
+                var changes = _speakers.CompleteSession(session.Speakers, record.Id, session.Imported ? SpeakerService.ImportedEmbeddingWeight : 1d);
                 // New speaker names replace the labels in the delivered result and in the record
                 // texts.
                 if (changes.Count > 0)
@@ -1987,8 +1987,8 @@ public sealed class OrchestratorService
                 if (!isRecording)
                 {
                     // Der Checkpoint einer noch vorhandenen Aufnahme bleibt liegen.
-                    if (name.EndsWith(".stt.json", StringComparison.OrdinalIgnoreCase) &&
-                        File.Exists(file.Substring(0, file.Length - ".stt.json".Length)))
+                    if (name.EndsWith(TranscriptionCheckpoint.Extension, StringComparison.OrdinalIgnoreCase) &&
+                        File.Exists(file.Substring(0, file.Length - TranscriptionCheckpoint.Extension.Length)))
                         continue;
 
                     TryDelete(file);
@@ -2029,7 +2029,7 @@ public sealed class OrchestratorService
                     CreatedAt = File.GetCreationTime(file),
                     ModeId = mode.Id,
                     ModeName = mode.Name,
-                    Workflow = seconds >= MeetingDurationThreshold.TotalSeconds ? "meeting" : "diktat",
+                    Workflow = seconds >= MeetingDurationThreshold.TotalSeconds ? Workflows.Meeting : Workflows.Dictation,
                     AudioSource = "Wiederhergestellte Aufnahme",
                     DurationSeconds = Math.Round(seconds, 1),
                     AudioPath = file,

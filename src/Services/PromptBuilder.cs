@@ -69,12 +69,11 @@ public static partial class PromptBuilder
 
     public static (string System, string User) BuildDictation(VoiceMode mode, string transcript, bool hasSpeakerLabels = false)
     {
-        // A blank SystemPrompt falls back to DefaultDictationPrompt. The speaker text matches
-        // SpeakerLabelHint word for word; DictationGuard stays last so it follows every
-        // instruction about the transcript.
+        // A blank SystemPrompt falls back to DefaultDictationPrompt. DictationGuard stays last so
+        // it follows every instruction about the transcript.
         var system = (string.IsNullOrWhiteSpace(mode.SystemPrompt) ? DefaultDictationPrompt : mode.SystemPrompt.Trim()) + "\n\n"
             + (hasSpeakerLabels
-                ? "Das Transkript ist nach Sprechern gegliedert: Jeder Absatz beginnt mit der Bezeichnung der sprechenden Person, gefolgt von einem Doppelpunkt. Nutze diese Zuordnung (z. B. wer etwas zugesagt hat) und übernimm die Bezeichnungen exakt so, wie sie dort stehen – auch Platzhalter wie „Sprecher 7“.\n\n"
+                ? SpeakerLabelHint + "\n\n"
                 : string.Empty)
             + NoGenderingRule + "\n\n" + DictationGuard;
         // Neutralizing keeps a dictated closing transcript tag from ending the wrapper early.

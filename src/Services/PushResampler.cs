@@ -57,8 +57,8 @@ internal sealed class PushResampler
 /// </summary>
 internal sealed class FloatQueue
 {
-    private const int TargetCapacity = 16384;
-    private float[] _buffer = new float[TargetCapacity];
+    private const int InitialCapacity = 16384;
+    private float[] _buffer = new float[InitialCapacity];
     private int _head;
 
     public int Count { get; private set; }

@@ -53,8 +53,8 @@ public static class SessionTags
     {
         // The edit workflow always gets "Edit", whatever the mode. The meeting workflow, no mode,
         // or a meeting mode gives no tags.
-        if (workflow == "edit") return new List<string> { EditTag };
-        if (workflow == "meeting" || mode is null || mode.MeetingMode) return new List<string>();
+        if (workflow == Workflows.Edit) return new List<string> { EditTag };
+        if (workflow == Workflows.Meeting || mode is null || mode.MeetingMode) return new List<string>();
         return CleanList(new[] { mode.EffectiveTag });
     }
 
@@ -77,12 +77,12 @@ public static class SessionTags
                 var record = history.Get(id);
                 // Sessions without a Markdown file are skipped and not counted as failures.
                 if (record is null || string.IsNullOrEmpty(record.MarkdownPath)) continue;
-                var retag = MarkdownExportService.Retag(record, exportRoot);
+                var retaggedPath = MarkdownExportService.Retag(record, exportRoot);
                 // The record is only saved when the path really changed. A change in case alone,
                 // or a null result, leaves it as it is.
-                if (retag is not null && !string.Equals(retag, record.MarkdownPath, StringComparison.OrdinalIgnoreCase))
+                if (retaggedPath is not null && !string.Equals(retaggedPath, record.MarkdownPath, StringComparison.OrdinalIgnoreCase))
                 {
-                    record.MarkdownPath = retag;
+                    record.MarkdownPath = retaggedPath;
                     history.Save(record);
                 }
             }

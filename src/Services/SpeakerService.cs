@@ -60,8 +60,7 @@ public sealed class SpeakerService
             // path and replaces any earlier file there.
             if (!matched.IsNamed && speaker.Clip is not null)
             {
-                var (start, end) = speaker.Clip.Value;
-                ExportClip(wavPath, (start, end), matched.Id);
+                ExportClip(wavPath, speaker.Clip.Value, matched.Id);
             }
         }
         Log.Info($"Sprecher: {result.Count} zugeordnet, davon {assignment.Count(a => a >= 0)} wiedererkannt.");
@@ -235,8 +234,8 @@ public sealed class SpeakerService
             using var reader = new WavSampleReader(wavPath);
             // Offsets assume 16 kHz. A clip from 1.25 to 3.75 s gives start 20000 and length 40000
             // samples, which is 80000 PCM bytes.
-            long startFrame = (long)(clip.Start * 16000);
-            int length = (int)((clip.End - clip.Start) * 16000);
+            long startFrame = (long)(clip.Start * AudioCaptureService.TargetSampleRate);
+            int length = (int)((clip.End - clip.Start) * AudioCaptureService.TargetSampleRate);
             if (length <= 0) return null;
             var samples = reader.Read(startFrame, length);
             var pcm = new byte[length * 2];
@@ -251,7 +250,7 @@ public sealed class SpeakerService
             using var buffer = new MemoryStream();
             // The wrapper lets disposing the writer finish the WAV header without closing the
             // buffer, which is read afterwards.
-            using (var writer = new WaveFileWriter(new IgnoreDisposeStream(buffer), new WaveFormat(16000, 16, 1)))
+            using (var writer = new WaveFileWriter(new IgnoreDisposeStream(buffer), new WaveFormat(AudioCaptureService.TargetSampleRate, 16, 1)))
                 writer.Write(pcm, 0, pcm.Length);
             return buffer.ToArray();
         }

@@ -34,7 +34,7 @@ public static class StartupNotices
                 "Wähle einen Dienst auf diesem PC, sonst kann keine Aufnahme verarbeitet werden.",
                 Ready: false,
                 Summary: "Noch nicht einsatzbereit: Ohne Internet ist " + provider + " für die Transkription nicht erreichbar.",
-                SettingsPage: 2);
+                SettingsPage: SettingsPages.Api);
         }
 
         // Only the active mode counts, so a remote AI service produces no message while the active
@@ -48,7 +48,7 @@ public static class StartupNotices
                 "Bis ein Dienst auf diesem PC eingestellt ist, funktionieren nur Modi ohne KI-Bearbeitung.",
                 Ready: false,
                 Summary: $"Ohne Internet ist {llmProvider} für den Modus „{activeMode.Name}“ nicht erreichbar.",
-                SettingsPage: 2);
+                SettingsPage: SettingsPages.Api);
         }
 
         // The offline checks come first, so an offline user sees the unreachable service named
@@ -59,7 +59,7 @@ public static class StartupNotices
                 "Damit SpeakLord deine Aufnahmen in Text verwandeln kann, braucht es eine KI. Trag unter „KI / API“ den API-Key eines Cloud-Anbieters ein – oder stell dort auf „Offline“, dann läuft die KI kostenlos auf diesem PC.",
                 Ready: false,
                 Summary: "Noch nicht einsatzbereit: Es ist noch keine KI eingerichtet (online mit API-Key oder offline auf diesem PC).",
-                SettingsPage: 2);
+                SettingsPage: SettingsPages.Api);
         }
 
         // A missing key matters only when the active mode uses AI, since modes without it still
@@ -73,7 +73,7 @@ public static class StartupNotices
                 "Bis dahin funktionieren nur Modi ohne KI-Bearbeitung.",
                 Ready: false,
                 Summary: $"Für den aktiven Modus „{activeMode.Name}“ fehlt noch der API-Key von {provider}.",
-                SettingsPage: 2);
+                SettingsPage: SettingsPages.Api);
         }
 
         // SettingsPage is null here, so Duration is 6 seconds instead of the 15 used by the hints.

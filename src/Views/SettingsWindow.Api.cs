@@ -356,12 +356,12 @@ public partial class SettingsWindow
 
     private void KeyShow_Click(object sender, RoutedEventArgs e)
     {
-        var stt = ReferenceEquals(sender, SttKeyShow);
+        var forStt = ReferenceEquals(sender, SttKeyShow);
         var btn = (System.Windows.Controls.Primitives.ToggleButton)sender;
         var show = btn.IsChecked == true;
 
-        var masked = stt ? SttKey : (System.Windows.Controls.PasswordBox)LlmKey;
-        var plain = stt ? SttKeyPlain : LlmKeyPlain;
+        var masked = forStt ? SttKey : LlmKey;
+        var plain = forStt ? SttKeyPlain : LlmKeyPlain;
         masked.Visibility = show ? Visibility.Collapsed : Visibility.Visible;
         plain.Visibility = show ? Visibility.Visible : Visibility.Collapsed;
         // The icon is swapped only if the button's content is a LucideIcon.
@@ -462,7 +462,7 @@ public partial class SettingsWindow
             LlmPreset.SelectedItem = preset;
             // For the local preset, the LLM address comes from the preset rather than from the STT
             // field.
-            LlmBaseUrl.Text = preset.Id == "local" ? preset.BaseUrlFor(false) : stt.BaseUrl;
+            LlmBaseUrl.Text = preset.Id == LocalAi.PresetId ? preset.BaseUrlFor(false) : stt.BaseUrl;
             LlmKey.Password = stt.ApiKey;
             LlmKeyPlain.Text = stt.ApiKey;
             var models = ModelsFor(preset, false);

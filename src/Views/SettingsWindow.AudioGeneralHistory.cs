@@ -360,7 +360,7 @@ public partial class SettingsWindow
             _searchTimer.Stop();
             _searchTimer.Start();
             // Die Import-Seite zieht ebenfalls nach, wenn sie gerade offen ist.
-            if (CurrentPage == 6) LoadImportsAsync();
+            if (CurrentPage == SettingsPages.Import) LoadImportsAsync();
         });
     }
 
@@ -385,7 +385,7 @@ public partial class SettingsWindow
         _tagFilter.Clear();
         _untaggedFilter = false;
         HistoryFilterAll.IsChecked = true;
-        ShowPage(5);
+        ShowPage(SettingsPages.History);
         LoadHistoryAsync();
     }
 

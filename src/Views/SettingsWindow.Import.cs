@@ -155,8 +155,8 @@ public partial class SettingsWindow
             layout.Models(LocalAiRole.Transcription).Count > 0,
             layout.Models(LocalAiRole.Text).Count > 0,
             SpeakerModels.AreInstalled,
-            _sttProviderId == "local",
-            _llmProviderId == "local",
+            _sttProviderId == LocalAi.PresetId,
+            _llmProviderId == LocalAi.PresetId,
             _storage.Settings.LocalAi.CloudBeforeLocal != null));
 
         // While the progress panel is visible, its text owns the status line.
@@ -182,10 +182,10 @@ public partial class SettingsWindow
         }
 
         // Local providers need no API key, so their key rows are hidden.
-        var sttKey = _sttProviderId == "local" ? Visibility.Collapsed : Visibility.Visible;
-        var llmKey = _llmProviderId == "local" ? Visibility.Collapsed : Visibility.Visible;
-        SttKeyLabel.Visibility = SttKeyRow.Visibility = sttKey;
-        LlmKeyLabel.Visibility = LlmKeyRow.Visibility = llmKey;
+        var sttKeyVisibility = _sttProviderId == LocalAi.PresetId ? Visibility.Collapsed : Visibility.Visible;
+        var llmKeyVisibility = _llmProviderId == LocalAi.PresetId ? Visibility.Collapsed : Visibility.Visible;
+        SttKeyLabel.Visibility = SttKeyRow.Visibility = sttKeyVisibility;
+        LlmKeyLabel.Visibility = LlmKeyRow.Visibility = llmKeyVisibility;
         LocalAiDetails.Visibility = view.ShowDetails ? Visibility.Visible : Visibility.Collapsed;
         FallbackCard.Visibility = view.HideFallback ? Visibility.Collapsed : Visibility.Visible;
         LocalAiFolderInfo.Text = DescribeLocalAi(layout,

@@ -134,8 +134,8 @@ public partial class SettingsWindow : Window
     // Strg+F auf der Verlaufsseite springt in die Suche.
     private void OnWindowKeyDown(object sender, KeyEventArgs e)
     {
-        // Page 5 is the history page. Keys already handled elsewhere are left alone.
-        if (e.Handled || CurrentPage != 5) return; // History page
+        // Keys already handled elsewhere are left alone.
+        if (e.Handled || CurrentPage != SettingsPages.History) return;
         if (e.Key == Key.F && Keyboard.Modifiers == ModifierKeys.Control)
         {
             HistorySearch.Focus();
@@ -339,12 +339,12 @@ public partial class SettingsWindow : Window
         var pageId = CurrentPage;
         for (var i = 0; i < pages.Length; i++)
             pages[i].Visibility = i == pageId ? Visibility.Visible : Visibility.Collapsed;
-        if (pageId != 1) StopLevelTest();   // leaving the audio page
+        if (pageId != SettingsPages.Audio) StopLevelTest();   // leaving the audio page
         // While loading, the constructor does these loads itself.
-        if (pageId == 4 && !_loading) LoadSpeakers();
-        if (pageId == 2 && !_loading) UpdateSpeakerModelStatus();
-        if (pageId == 5 && !_loading) LoadHistoryAsync();
-        if (pageId == 6 && !_loading) { RefreshImportState(); LoadImportsAsync(); }
+        if (pageId == SettingsPages.Speakers && !_loading) LoadSpeakers();
+        if (pageId == SettingsPages.Api && !_loading) UpdateSpeakerModelStatus();
+        if (pageId == SettingsPages.History && !_loading) LoadHistoryAsync();
+        if (pageId == SettingsPages.Import && !_loading) { RefreshImportState(); LoadImportsAsync(); }
     }
 
     // ---------------------------------------------------------------- Save

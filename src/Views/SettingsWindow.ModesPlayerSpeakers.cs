@@ -194,8 +194,7 @@ public partial class SettingsWindow
         _updatingPlayerSlider = false;
         UpdatePlayerTime();
         var cts = _peaksCts = new CancellationTokenSource();
-        string forPath = record.AudioPath;
-        _ = LoadPeaksAsync(forPath, cts.Token);
+        _ = LoadPeaksAsync(record.AudioPath, cts.Token);
     }
 
     private async Task LoadPeaksAsync(string path, CancellationToken cancel)
@@ -472,7 +471,7 @@ public partial class SettingsWindow
     /// <summary>Vom Hinweis: zur Seite "Sprecher-Erkennung".</summary>
     private void SpeakerModelsHint_Click(object sender, RoutedEventArgs e)
     {
-        ShowPage(2);
+        ShowPage(SettingsPages.Api);
     }
 
     /// <summary>Lädt die Modelle (mit Bestätigung), sofern sie fehlen und kein Download läuft.</summary>
@@ -541,7 +540,7 @@ public partial class SettingsWindow
 
     private void ModeModelsDownload_Click(object sender, RoutedEventArgs e)
     {
-        ShowPage(2); // zur Seite der Sprecher-Erkennung
+        ShowPage(SettingsPages.Api); // zur Seite der Sprecher-Erkennung
         StartSpeakerModelDownload(); // prueft selbst, ob es noch etwas zu tun gibt
     }
 

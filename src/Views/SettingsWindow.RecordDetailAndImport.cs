@@ -93,7 +93,7 @@ public partial class SettingsWindow : Window
         RetranscribeButton.IsEnabled = canRecreateAudio;
         // Sessions in the "edit" workflow never get voice identification, the same rule
         // Retranscribe_Click applies.
-        IdentifySpeakersButton.IsEnabled = canRecreateAudio && record.Workflow != "edit";
+        IdentifySpeakersButton.IsEnabled = canRecreateAudio && record.Workflow != Workflows.Edit;
     }
 
     private string DescribeAudioState(SessionRecord record, bool hasAudio)
@@ -179,7 +179,7 @@ public partial class SettingsWindow : Window
         // Neu-Transkribieren wieder getrennt – außer bei Sessions im Workflow „edit“.
         var hasSpeakers = _speakers!.Profiles.GetSessionSpeakers(_selectedRecord.Id).Count > 0
             || _storage.FindMode(_selectedRecord.ModeId)?.IdentifySpeakers == true;
-        _ = RetranscribeSelectedAsync(hasSpeakers && _selectedRecord.Workflow != "edit");
+        _ = RetranscribeSelectedAsync(hasSpeakers && _selectedRecord.Workflow != Workflows.Edit);
     }
 
     private async Task RetranscribeSelectedAsync(bool identifySpeakers)
@@ -192,7 +192,7 @@ public partial class SettingsWindow : Window
         {
             MessageBox.Show(this, "Für die Sprecher-Erkennung fehlen noch die lokalen Modelle. Du kannst sie unter „KI / API“ ganz oben herunterladen.",
                 "SpeakLord", MessageBoxButton.OK, MessageBoxImage.Information);
-            ShowPage(2);
+            ShowPage(SettingsPages.Api);
             return;
         }
         var text = (identifySpeakers

@@ -42,8 +42,8 @@ public partial class SettingsWindow : Window
     {
         var row = RowOf(sender);
         // Only rows that belong to a session have a session clip.
-        if (row?.Session is not { } seat) return;
-        var wav = SpeakerService.LoadClip(seat, row.SessionAudioPath);
+        if (row?.Session is not { } sessionSpeaker) return;
+        var wav = SpeakerService.LoadClip(sessionSpeaker, row.SessionAudioPath);
         if (wav != null) PlayClip(wav);
     }
 
@@ -286,11 +286,11 @@ public partial class SettingsWindow : Window
     private void ShowDetailTags(SessionRecord? record)
     {
         var tags = record?.Tags ?? [];
-        DetailTags.ItemsSource = (System.Collections.IEnumerable?)tags
+        DetailTags.ItemsSource = tags
             .Select((tag, i) => new DetailTagItem(tag, i == 0 && tags.Count > 1)).ToList();
         DetailTagHint.Text = "Schlagwort hinzufügen…";
         // Meeting entries get a longer hint with example tags.
-        DetailTagInput.ToolTip = record?.Workflow == "meeting"
+        DetailTagInput.ToolTip = record?.Workflow == Workflows.Meeting
             ? "Zum Beispiel den Kunden oder das Projekt. Das erste Schlagwort bestimmt den Ordner der Markdown-Datei."
             : "Das erste Schlagwort bestimmt den Ordner der Markdown-Datei.";
         DetailTagInput.Text = string.Empty;
@@ -541,10 +541,9 @@ public partial class SettingsWindow : Window
 
     private bool CanDeleteNow()
     {
-        var state = _orchestrator.State;
         // Deleting is allowed only while idle or after an error, never during recording or
         // processing.
-        return state is AppState.Idle or AppState.Error;
+        return _orchestrator.State is AppState.Idle or AppState.Error;
     }
 
     private bool ConfirmAndDeleteEntries(Window owner, string? query, string? workflow,
@@ -572,7 +571,7 @@ public partial class SettingsWindow : Window
             SpeakLord.Services.HistoryCleanup.AudioFiles(candidates).Count,
             SpeakLord.Services.HistoryCleanup.MarkdownFiles(candidates).Count,
             tags.Count > 0 ? SpeakLord.Services.HistoryCleanup.OtherTags(candidates, tags)
-                : ((int, IReadOnlyList<string>))(0, Array.Empty<string>())) { Owner = owner };
+                : (0, Array.Empty<string>())) { Owner = owner };
         if (dialog.ShowDialog() != true) return false;
         // Zwischen Treffersuche und Bestätigung kann eine Aufnahme starten.
         if (!CanDeleteNow())

@@ -81,7 +81,7 @@ public partial class SettingsWindow : Window
         => element.ActualHeight + element.Margin.Top + element.Margin.Bottom;
 
     /// <summary>Whether a provider preset is chosen that is not the local one.</summary>
-    internal static bool IsRemotePreset(string? preset) => !string.IsNullOrEmpty(preset) && preset != "local";
+    internal static bool IsRemotePreset(string? preset) => !string.IsNullOrEmpty(preset) && preset != LocalAi.PresetId;
 
     /// <summary>
     /// Measures the download speed in bytes per second, smoothed over
@@ -116,17 +116,17 @@ public partial class SettingsWindow : Window
             if (elapsed < 1.0)
                 return _speed;
 
-            double inst = (done - _lastBytes) / elapsed;
+            double instantSpeed = (done - _lastBytes) / elapsed;
             _lastBytes = done;
             _lastSeconds = now;
             // The baseline moves before this check, so a rejected jump is not measured again on
             // the next sample.
-            if (inst > 2147483648d)
+            if (instantSpeed > 2147483648d)
                 return _speed; // implausible jump, ignored
 
             // The first real measurement is taken as it is; after that each one counts 30 %. With
             // 1000 B/s smoothed and 2000 B/s measured: 700 + 600 = 1300 B/s.
-            _speed = _speed <= 0 ? inst : _speed * 0.7 + inst * 0.3;
+            _speed = _speed <= 0 ? instantSpeed : _speed * 0.7 + instantSpeed * 0.3;
             return _speed;
         }
     }

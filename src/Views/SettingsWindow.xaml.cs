@@ -156,7 +156,7 @@ public partial class SettingsWindow : Window
     {
         // For the local provider, models come from the local AI layout rather than the preset's
         // fixed list.
-        if (preset.Id == "local")
+        if (preset.Id == LocalAi.PresetId)
             return LocalAiLayout.Resolve().Models(stt ? LocalAiRole.Transcription : LocalAiRole.Text).ToList();
         return (stt ? preset.SttModels : preset.LlmModels).ToList();
     }
