@@ -365,7 +365,7 @@ public partial class App : Application, INotifier
                     $"Update auf Version {latest.Version} ist bereit",
                     UpdateReadyMessage(notes),
                     TimeSpan.FromSeconds(25),
-                    ("Jetzt neu starten", true, (Action)InstallUpdateNow),
+                    ("Jetzt neu starten", true, InstallUpdateNow),
                     ("Später", false, () => { }));
                 break;
             // An available version only gets a toast here in Notify mode.
@@ -376,7 +376,7 @@ public partial class App : Application, INotifier
                     $"Version {latest.Version} ist verfügbar",
                     notes,
                     TimeSpan.FromSeconds(25),
-                    ("Herunterladen und installieren", true, (Action)DownloadAndInstallUpdate),
+                    ("Herunterladen und installieren", true, DownloadAndInstallUpdate),
                     ("Später", false, () => { }));
                 break;
             case UpdateState.Failed when updates.Failure == UpdateFailure.Download:
@@ -459,7 +459,7 @@ public partial class App : Application, INotifier
             $"Version {latest.Version} ist verfügbar",
             string.IsNullOrWhiteSpace(latest.Notes) ? string.Empty : TextUtil.Truncate(latest.Notes, 160),
             TimeSpan.FromSeconds(25),
-            ("Herunterladen und installieren", true, (Action)DownloadAndInstallUpdate),
+            ("Herunterladen und installieren", true, DownloadAndInstallUpdate),
             ("Später", false, () => { }));
     }
 
@@ -650,15 +650,15 @@ public partial class App : Application, INotifier
         base.OnStartup(e);
 
         // The deletion helper: no services, no mutex – just remove everything and tell the user.
-        if (e.Args.Length >= 2 && e.Args[0] == "--wipe-data")
+        if (e.Args.Length >= 2 && e.Args[0] == DataWipe.Argument)
         {
             RunDataWipe(e.Args[1]);
             return;
         }
 
         string? command = CommandLine.ParseCommand(e.Args);
-        string? afterUpdate = ArgumentValue(e.Args, "--after-update");
-        string? updateFailed = ArgumentValue(e.Args, "--update-failed");
+        string? afterUpdate = ArgumentValue(e.Args, UpdateService.AfterUpdateArgument);
+        string? updateFailed = ArgumentValue(e.Args, UpdateService.UpdateFailedArgument);
         bool updateRelaunch = afterUpdate is not null || updateFailed is not null;
 
         // After an update the previous instance may still hold the mutex for a moment: wait for it.
@@ -698,7 +698,7 @@ public partial class App : Application, INotifier
         {
             // The arguments are quoted one by one so they survive being joined into a single
             // command line. A true result means this process must end at once.
-            if (UpdateService.InstallStagedAtStartup(string.Join(' ', e.Args.Select(CommandLine.QuoteArgument)), out string failure))
+            if (UpdateService.InstallStagedAtStartup(string.Join(' ', e.Args.Select(CommandLine.QuoteArgument)), out string failedVersion))
             {
                 Shutdown();
                 return;
@@ -706,7 +706,7 @@ public partial class App : Application, INotifier
             // An explicit --update-failed value takes precedence over a failure reported here.
             if (updateFailed is null)
             {
-                updateFailed = failure;
+                updateFailed = failedVersion;
             }
         }
 

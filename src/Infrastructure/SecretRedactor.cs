@@ -3,7 +3,7 @@ using System.Text.RegularExpressions;
 namespace SpeakLord.Infrastructure;
 
 /// <summary>
-/// API keys never reach logs or error texts in full (NFR-08). Known key prefixes and
+/// API keys never reach logs or error texts in full. Known key prefixes and
 /// query parameters are recognized regardless of surrounding noise from exception texts.
 /// </summary>
 public static partial class SecretRedactor

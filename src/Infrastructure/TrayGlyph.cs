@@ -131,14 +131,14 @@ public static class TrayGlyph
             return bitmap;
         }
 
-        var k = size / 32f;
-        using (var plate = Rounded(0.5f * k, 0.5f * k, 31f * k, 31f * k, 8.5f * k))
+        var unit = size / 32f;
+        using (var plate = Rounded(0.5f * unit, 0.5f * unit, 31f * unit, 31f * unit, 8.5f * unit))
             g.FillPath(surfaceBrush, plate);
         // The outline path is inset by half the pen width so the stroke stays inside the plate.
-        var outlineWidth = Math.Clamp(k, 1f, 3f);
+        var outlineWidth = Math.Clamp(unit, 1f, 3f);
         using (var outline = new Pen(Color.FromArgb(0x48, 0xFF, 0xFF, 0xFF), outlineWidth))
-        using (var outlinePath = Rounded(0.5f * k + outlineWidth / 2, 0.5f * k + outlineWidth / 2,
-                   31f * k - outlineWidth, 31f * k - outlineWidth, 8.5f * k - outlineWidth / 2))
+        using (var outlinePath = Rounded(0.5f * unit + outlineWidth / 2, 0.5f * unit + outlineWidth / 2,
+                   31f * unit - outlineWidth, 31f * unit - outlineWidth, 8.5f * unit - outlineWidth / 2))
             g.DrawPath(outline, outlinePath);
 
         void Bar(Brush brush, float x, float y, float width, float height)
@@ -153,7 +153,7 @@ public static class TrayGlyph
             g.FillPath(brush, path);
         }
 
-        float Snap(float v) => MathF.Round(v * k);
+        float Snap(float v) => MathF.Round(v * unit);
 
         Bar(dimmed, 8.5f, 12f, 3.2f, 8f);
         Bar(bright, 14.4f, 7.5f, 3.2f, 17f);

@@ -546,8 +546,8 @@ public sealed class AudioCaptureService : IDisposable
                 if (s > 1f) s = 1f;
                 if (s < -1f) s = -1f;
 
-                float a = Math.Abs(s);
-                if (a > _peak) _peak = a;
+                float magnitude = Math.Abs(s);
+                if (magnitude > _peak) _peak = magnitude;
                 _levelSumSquares += s * s;
                 // One RMS value per 160 samples (10 ms). The callback runs on the capture thread
                 // while _mixGate is held.

@@ -86,7 +86,7 @@ public static class ChunkedTranscriber
                     anyTimestamps = true;
                     timed.AddRange(items.Select(item => new TimedText(
                         offset + item.Start,
-                        item.End.HasValue ? item.End.Value + offset : (double?)null, item.Text)));
+                        item.End + offset, item.Text)));
                 }
                 else if (text.Length > 0)
                 {

@@ -78,10 +78,10 @@ public sealed class HotkeyService : IDisposable
         }
 
         // Read directly after the failing call, before logging can overwrite the last error.
-        int win32 = Marshal.GetLastWin32Error();
-        error = win32 == NativeMethods.ERROR_HOTKEY_ALREADY_REGISTERED
+        int lastError = Marshal.GetLastWin32Error();
+        error = lastError == NativeMethods.ERROR_HOTKEY_ALREADY_REGISTERED
             ? $"„{hotkey}“ wird bereits von einer anderen Anwendung verwendet."
-            : $"„{hotkey}“ konnte nicht registriert werden ({new Win32Exception(win32).Message}).";
+            : $"„{hotkey}“ konnte nicht registriert werden ({new Win32Exception(lastError).Message}).";
         Log.Warn(error);
 
         // Alten Hotkey wiederherstellen, damit die App bedienbar bleibt.
@@ -122,7 +122,7 @@ public sealed class HotkeyService : IDisposable
         {
             // With no modifiers, bare ESC is taken from all other applications while active.
             _escapeRegistered = NativeMethods.RegisterHotKey(
-                _source.Handle, EscapeId, NativeMethods.MOD_NOREPEAT, (uint)NativeMethods.VK_ESCAPE);
+                _source.Handle, EscapeId, NativeMethods.MOD_NOREPEAT, NativeMethods.VK_ESCAPE);
             // On failure the flag stays false, so the next activation tries again.
             if (!_escapeRegistered)
                 Log.Warn("ESC konnte nicht als globaler Abbruch-Hotkey registriert werden.");

@@ -40,11 +40,11 @@ public static class LocalAi
     /// </summary>
     public static bool ApplyAsDefault(AppSettings settings, LocalAiLayout layout, double vramGb)
     {
-        var transcriptions = layout.Models(LocalAiRole.Transcription);
-        var texts = layout.Models(LocalAiRole.Text);
+        var sttModels = layout.Models(LocalAiRole.Transcription);
+        var textModels = layout.Models(LocalAiRole.Text);
         // Requires at least one model per role, the llama server and either whisper build.
         // Otherwise the settings stay unchanged.
-        if (transcriptions.Count == 0 || texts.Count == 0
+        if (sttModels.Count == 0 || textModels.Count == 0
             || !File.Exists(layout.LlamaServer)
             || (!File.Exists(layout.WhisperCpuServer) && !File.Exists(layout.WhisperCudaServer)))
         {
@@ -55,22 +55,22 @@ public static class LocalAi
         // the first installed file containing the match (files are A–Z). With vramGb 10,
         // gemma-4-12b is skipped. A Qwen3.5-9B file is picked if present, else Qwen3.5-4B, whose 0
         // GB minimum always applies. With no match, the smallest file on disk wins.
-        var text = TextModelPreference
+        var textModel = TextModelPreference
             .Where(p => p.MinVramGb <= vramGb)
-            .Select(p => texts.FirstOrDefault(f => f.Contains(p.Match, StringComparison.OrdinalIgnoreCase)))
+            .Select(p => textModels.FirstOrDefault(f => f.Contains(p.Match, StringComparison.OrdinalIgnoreCase)))
             .FirstOrDefault(f => f is not null)
-            ?? texts.OrderBy(f => new FileInfo(Path.Combine(layout.ModelsDir, f)).Length).First();
+            ?? textModels.OrderBy(f => new FileInfo(Path.Combine(layout.ModelsDir, f)).Length).First();
         // A file with "turbo" in its name wins. Otherwise the alphabetically first is used.
-        var stt = transcriptions.FirstOrDefault(f => f.Contains("turbo", StringComparison.OrdinalIgnoreCase))
-            ?? transcriptions[0];
+        var sttModel = sttModels.FirstOrDefault(f => f.Contains("turbo", StringComparison.OrdinalIgnoreCase))
+            ?? sttModels[0];
 
         // Both endpoints get the preset, so RoleOf recognizes them.
         settings.Stt.ProviderPreset = settings.Llm.ProviderPreset = PresetId;
         settings.Stt.BaseUrl = TranscriptionBaseUrl;
         settings.Llm.BaseUrl = TextBaseUrl;
         settings.Stt.TransportMode = SttTransportMode.Standard;
-        settings.Stt.ModelName = stt;
-        settings.Llm.ModelName = text;
+        settings.Stt.ModelName = sttModel;
+        settings.Llm.ModelName = textModel;
         // The local servers get an empty API key.
         settings.Stt.ApiKey = settings.Llm.ApiKey = string.Empty;
         settings.Llm.Temperature = null;

@@ -136,11 +136,11 @@ public sealed class LogMelFrontend
             for (var mel = 0; mel < MelBins; mel++)
             {
                 var weights = _filterWeights[mel];
-                var start2 = _filterStart[mel];
+                var firstBin = _filterStart[mel];
                 var value = 0f;
                 for (var j = 0; j < weights.Length; j++)
                 {
-                    value += weights[j] * power[start2 + j];
+                    value += weights[j] * power[firstBin + j];
                 }
 
                 // The guard keeps the log finite for a band with zero power or an empty filter;

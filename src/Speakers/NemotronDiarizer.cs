@@ -53,7 +53,7 @@ public sealed class NemotronDiarizer : IDisposable
         // 13 Sortformer frames.
         var subsampled = (modelFrames + Subsampling - 1) / Subsampling;
         // Output has one row of eight speaker probabilities per 10 ms feature frame.
-        var probs = new float[feats * Subsampling];
+        var probs = new float[feats * MaxSpeakers];
         var cache = new SpeakerCache();
 
         // Chunks advance by 340 Sortformer frames. Each chunk also carries up to 40 following
@@ -124,9 +124,9 @@ public sealed class NemotronDiarizer : IDisposable
                     break;
                 }
 
-                for (var speaker = 0; speaker < Subsampling; speaker++)
+                for (var speaker = 0; speaker < MaxSpeakers; speaker++)
                 {
-                    probs[frame * Subsampling + speaker] = Sigmoid(logits[(chunkLogitFirst + frameOffset) * Subsampling + speaker]);
+                    probs[frame * MaxSpeakers + speaker] = Sigmoid(logits[(chunkLogitFirst + frameOffset) * MaxSpeakers + speaker]);
                 }
             }
 
@@ -253,7 +253,7 @@ public sealed class NemotronDiarizer : IDisposable
         private static float[] PoolProbabilities(float[] logits, bool[] mask)
         {
             // A token's probability per speaker is the mean over its eight feature-frame rows.
-            var frames = logits.Length / MaxSpeakers / MaxSpeakers;
+            var frames = logits.Length / Subsampling / MaxSpeakers;
             var pooled = new float[frames * MaxSpeakers];
             for (var frame = 0; frame < frames; frame++)
             {
@@ -267,12 +267,12 @@ public sealed class NemotronDiarizer : IDisposable
                 for (var speaker = 0; speaker < MaxSpeakers; speaker++)
                 {
                     var sum = 0f;
-                    for (var j = 0; j < MaxSpeakers; j++)
+                    for (var j = 0; j < Subsampling; j++)
                     {
-                        sum += Sigmoid(logits[(frame * MaxSpeakers + j) * MaxSpeakers + speaker]);
+                        sum += Sigmoid(logits[(frame * Subsampling + j) * MaxSpeakers + speaker]);
                     }
 
-                    pooled[frame * MaxSpeakers + speaker] = sum / MaxSpeakers;
+                    pooled[frame * MaxSpeakers + speaker] = sum / Subsampling;
                 }
             }
 
@@ -320,7 +320,7 @@ public sealed class NemotronDiarizer : IDisposable
             Boost(scores, frames, WeakBoostedFrames, Ln2);
 
             var speakerStride = frames + 1;
-            var negativeInfinity = speakerStride * MaxSpeakers;
+            var silenceSentinel = speakerStride * MaxSpeakers;
             var flat = new float[speakerStride * MaxSpeakers];
             for (var speaker = 0; speaker < MaxSpeakers; speaker++)
             {
@@ -348,7 +348,7 @@ public sealed class NemotronDiarizer : IDisposable
                 // A -inf pick maps to a sentinel above every flat index, so it sorts last and
                 // becomes silence.
                 selected[i] = float.IsNegativeInfinity(flat[order[i]])
-                    ? negativeInfinity
+                    ? silenceSentinel
                     : order[i];
             }
 
@@ -360,7 +360,7 @@ public sealed class NemotronDiarizer : IDisposable
             for (var i = 0; i < CacheLength; i++)
             {
                 var position = selected[i];
-                var frame = position == negativeInfinity
+                var frame = position == silenceSentinel
                     ? frames
                     : Math.Min(position % speakerStride, frames);
                 if (frame == frames)

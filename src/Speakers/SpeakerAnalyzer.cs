@@ -130,7 +130,7 @@ public sealed class SpeakerAnalyzer
         if (segments.Count < 2) return segments;
         // Example: 1000 s of total speech gives max(3, 5) = 5 s. 200 s gives 3 s.
         var minSplitSeconds = MinSplitSeconds(segments.Sum(s => s.Duration));
-        var resultExtra = new List<SpeakerSegment>(segments.Count);
+        var result = new List<SpeakerSegment>(segments.Count);
         // New indices start above the highest existing one, so they never collide with a speaker's
         // index.
         int nextIndex = segments.Max(s => s.Speaker) + 1;
@@ -148,13 +148,12 @@ public sealed class SpeakerAnalyzer
                     segments.Where(s => s.Speaker != segment.Speaker));
                 if (exclusive.Count == 0) return null;
                 var longest = exclusive.OrderByDescending(c => c.End - c.Start).First();
-                // The second element holds the piece's length, capped at MaxEmbeddingPieceSeconds,
-                // not its end. The anchor filter and EmbedPiece compare this length against their
-                // minimum seconds.
-                return ((double Start, double End)?)(longest.Start, Math.Min(longest.End - longest.Start, MaxEmbeddingPieceSeconds));
+                // The length is capped at MaxEmbeddingPieceSeconds. The anchor filter and EmbedPiece
+                // compare it against their minimum seconds.
+                return ((double Start, double Length)?)(longest.Start, Math.Min(longest.End - longest.Start, MaxEmbeddingPieceSeconds));
             }).ToList();
             var anchorCandidates = Enumerable.Range(0, own.Count)
-                .Where(i => pieces[i] is { } c && c.End >= MinAnchorSeconds).ToList();
+                .Where(i => pieces[i] is { } c && c.Length >= MinAnchorSeconds).ToList();
             var anchors = new List<(int Index, float[] Embedding, double Seconds)>();
             foreach (var index in LimitAnchors(anchorCandidates, own, MaxAnchorsPerSpeaker))
             {
@@ -168,7 +167,7 @@ public sealed class SpeakerAnalyzer
             int groups = cluster != null ? cluster.Max() + 1 : 1;
             if (cluster == null || groups < 2)
             {
-                resultExtra.AddRange(own); continue;
+                result.AddRange(own); continue;
             }
             // Mittelpunkt jeder Stimme, gewichtet mit der Sprechzeit ihrer Anker
             var center = new float[groups][];
@@ -209,16 +208,16 @@ public sealed class SpeakerAnalyzer
             var target = new int[groups];
             target[0] = group.Key;
             for (int g = 1; g < groups; g++) target[g] = nextIndex++;
-            for (int i = 0; i < own.Count; i++) resultExtra.Add(own[i] with { Speaker = target[assigned[i]] });
+            for (int i = 0; i < own.Count; i++) result.Add(own[i] with { Speaker = target[assigned[i]] });
         }
         // Same order as BuildSegments: by start, then by speaker.
-        return resultExtra.OrderBy(s => s.Start).ThenBy(s => s.Speaker).ToList();
+        return result.OrderBy(s => s.Start).ThenBy(s => s.Speaker).ToList();
 
-        float[]? EmbedPiece((double Start, double End)? piece, double minSeconds)
+        float[]? EmbedPiece((double Start, double Length)? piece, double minSeconds)
         {
-            if (piece is not { } p || p.End < minSeconds) return null;
+            if (piece is not { } p || p.Length < minSeconds) return null;
             // Times are turned into sample positions at 16000 samples per second.
-            return embedder.Compute(audio.Read((long)(p.Start * 16000d), (int)(p.End * 16000d)));
+            return embedder.Compute(audio.Read((long)(p.Start * LogMelFrontend.SampleRate), (int)(p.Length * LogMelFrontend.SampleRate)));
         }
     }
 
@@ -245,13 +244,13 @@ public sealed class SpeakerAnalyzer
                 ExclusiveIntervals(own, segments.Where(s => s.Speaker != speaker)));
         }
         // nur Sprecher mit Stimmabdruck kommen für die Zusammenlegung in Frage
-        var unconfirmed = speakers.Where(i => known[i] != null).ToList();
-        if (unconfirmed.Count < 2) return segments;
-        var labels = ClusterVoices(unconfirmed.Select(i => known[i]!).ToList(),
-            unconfirmed.Select(i => segments.Where(s => s.Speaker == i).Sum(s => s.Duration)).ToList(),
+        var withEmbedding = speakers.Where(i => known[i] != null).ToList();
+        if (withEmbedding.Count < 2) return segments;
+        var labels = ClusterVoices(withEmbedding.Select(i => known[i]!).ToList(),
+            withEmbedding.Select(i => segments.Where(s => s.Speaker == i).Sum(s => s.Duration)).ToList(),
             MergeSpeakersThreshold, 0d, ct);
         var target = new Dictionary<int, int>();
-        foreach (var group in unconfirmed.Select((index, position) => (index, label: labels[position]))
+        foreach (var group in withEmbedding.Select((index, position) => (index, label: labels[position]))
             .GroupBy(x => x.label))
         {
             var members = group.Select(x => x.index).ToList();
@@ -295,12 +294,12 @@ public sealed class SpeakerAnalyzer
         }
         // die Ähnlichkeiten aller Paare werden einmal gerechnet; nach jeder Zusammenlegung wird nur
         // die Zeile der vergrößerten Gruppe neu gerechnet
-        var members_all = Enumerable.Range(0, count).ToList();
-        var sums = new double[count];
-        for (int i = 0; i < count; i++) sums[i] = SquaredNorm(groups[i].Sum);
-        var ates = new double[count, count];
+        var representatives = Enumerable.Range(0, count).ToList();
+        var squaredNorms = new double[count];
+        for (int i = 0; i < count; i++) squaredNorms[i] = SquaredNorm(groups[i].Sum);
+        var similarity = new double[count, count];
         for (int i = 0; i < count; i++)
-            for (int j = i + 1; j < count; j++) ates[j, i] = ates[i, j] = Cosine(groups[i].Sum, sums[i], groups[j].Sum, sums[j]);
+            for (int j = i + 1; j < count; j++) similarity[j, i] = similarity[i, j] = Cosine(groups[i].Sum, squaredNorms[i], groups[j].Sum, squaredNorms[j]);
         while (groups.Count > 1)
         {
             ct.ThrowIfCancellationRequested();
@@ -310,8 +309,8 @@ public sealed class SpeakerAnalyzer
                 for (int j = i + 1; j < groups.Count; j++)
                 {
                     // The similarity matrix is indexed by each group's representative, its
-                    // original first position in members_all, not by its current list position.
-                    var score = ates[members_all[i], members_all[j]];
+                    // original first index kept in representatives, not by its current list position.
+                    var score = similarity[representatives[i], representatives[j]];
                     if (score > best) { best = score; bi = i; bj = j; }
                 }
             if (best < threshold) break;
@@ -321,16 +320,16 @@ public sealed class SpeakerAnalyzer
                 groups[bi].Seconds + groups[bj].Seconds,
                 groups[bi].Members.Concat(groups[bj].Members).ToList());
             groups.RemoveAt(bj);
-            // Removing at bj keeps members_all aligned with groups. Because bj > bi, the index bi
+            // Removing at bj keeps representatives aligned with groups. Because bj > bi, the index bi
             // still points at the grown group.
-            members_all.RemoveAt(bj);
-            var merged = members_all[bi];
-            sums[merged] = SquaredNorm(groups[bi].Sum);
+            representatives.RemoveAt(bj);
+            var merged = representatives[bi];
+            squaredNorms[merged] = SquaredNorm(groups[bi].Sum);
             for (int i = 0; i < groups.Count; i++)
                 if (i != bi)
                 {
-                    var other = members_all[i];
-                    ates[merged, other] = ates[other, merged] = Cosine(groups[bi].Sum, sums[merged], groups[i].Sum, sums[other]);
+                    var other = representatives[i];
+                    similarity[merged, other] = similarity[other, merged] = Cosine(groups[bi].Sum, squaredNorms[merged], groups[i].Sum, squaredNorms[other]);
                 }
         }
         // Groups under minSeconds join the most similar viable group. If fewer than two groups are
@@ -381,13 +380,13 @@ public sealed class SpeakerAnalyzer
     /// </summary>
     internal static List<SpeakerSegment> BuildSegments(float[] probabilities, int frames)
     {
-        const int speakerSlots = 8;
+        const int speakerSlots = NemotronDiarizer.MaxSpeakers;
         // At 100 frames per second, gaps of up to 30 silent frames are bridged, and runs shorter
         // than 20 frames are dropped.
         int maxGapFrames = (int)Math.Round(MaxGapSeconds * FramesPerSecond);
         int minFrames = Math.Max(1, (int)Math.Round(MinSegmentSeconds * FramesPerSecond));
         var result = new List<SpeakerSegment>();
-        for (int dim = 0; dim < speakerSlots; dim++)
+        for (int speaker = 0; speaker < speakerSlots; speaker++)
         {
             var open = new List<SpeakerSegment>();
             int start = -1, end = -1;
@@ -395,7 +394,7 @@ public sealed class SpeakerAnalyzer
             for (int f = 0; f <= frames; f++)
             {
                 // Probabilities are laid out frame by frame with 8 speaker slots per frame.
-                bool speaking = f < frames && probabilities[f * speakerSlots + dim] > ActivityThreshold;
+                bool speaking = f < frames && probabilities[f * speakerSlots + speaker] > ActivityThreshold;
                 if (speaking)
                 {
                     if (start < 0) start = f;
@@ -406,7 +405,7 @@ public sealed class SpeakerAnalyzer
                     // end is inclusive, so the run covers end + 1 - start frames. The segment's
                     // end time is exclusive.
                     if (end + 1 - start >= minFrames)
-                        open.Add(new SpeakerSegment(dim, start / (double)FramesPerSecond,
+                        open.Add(new SpeakerSegment(speaker, start / (double)FramesPerSecond,
                             (end + 1) / (double)FramesPerSecond));
                     start = -1;
                 }
@@ -465,7 +464,7 @@ public sealed class SpeakerAnalyzer
             if (total >= MaxEmbeddingSeconds) break;
             var length = Math.Min(end - start, MaxEmbeddingPieceSeconds);
             // Times are turned into sample positions at 16000 samples per second.
-            var audioChunk = audio.Read((long)(start * 16000d), (int)(length * 16000d));
+            var audioChunk = audio.Read((long)(start * LogMelFrontend.SampleRate), (int)(length * LogMelFrontend.SampleRate));
             // Pieces the embedder rejects do not count toward total.
             if (embedder.Compute(audioChunk) is not { } embedding) continue;
             for (int d = 0; d < sum.Length; d++) sum[d] += embedding[d] * length;

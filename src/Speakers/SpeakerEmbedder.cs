@@ -43,22 +43,22 @@ public sealed class SpeakerEmbedder : IDisposable
     public float[]? Compute(ReadOnlySpan<float> samples)
     {
         // 0.6 s at 16 kHz is 9,600 samples, so anything shorter yields null rather than a vector.
-        if (samples.Length < MinimumDuration.TotalSeconds * 16_000) return null;
+        if (samples.Length < MinimumDuration.TotalSeconds * LogMelFrontend.SampleRate) return null;
 
-        var featuresFrames = _frontend.Compute(samples, out int frames);
+        var features = _frontend.Compute(samples, out int frames);
         // At least two frames are needed because the standard deviation divides by frames - 1; a
         // single frame would divide by zero.
         if (frames < 2) return null;
 
         // Pro Merkmal über die Zeit normalisieren (Bessel-korrigierte Standardabweichung).
-        NormalizePerFeature(featuresFrames, frames);
+        NormalizePerFeature(features, frames);
         // The frontend returns frame-major data (t * 80 + k), but the tensor is [1, 80, frames]
         // and feature-major. For example, frame 3, bin 5 moves to index 5 * frames + 3.
         var featureInput = new DenseTensor<float>(new[] { 1, MelBins, frames });
         var target = featureInput.Buffer.Span;
         for (int t = 0; t < frames; t++)
             for (int k = 0; k < MelBins; k++)
-                target[k * frames + t] = featuresFrames[t * MelBins + k];
+                target[k * frames + t] = features[t * MelBins + k];
 
         var lengthInput = new DenseTensor<long>(new long[] { frames }, new[] { 1 });
         using var results = _session.Run(new[]

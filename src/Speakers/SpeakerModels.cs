@@ -23,7 +23,7 @@ public static class SpeakerModels
             Base + "model_q4.onnx_data", 82_768_000,
             "4513ed877d7cb83944bcb27c747221a7180e03f790d1c703e50af01792b7b8f4"),
         new ModelFile(Path.Combine("titanet", "nemo_en_titanet_small.onnx"),
-            "https://github.com/k2-fsa/sherpa-onnx/releases/download/speaker-recongition-models/nemo_en_titanet_small.onnx",
+            EmbeddingUrl,
             40_257_283,
             "ad4a1802485d8b34c722d2a9d04249662f2ece5d28a7a039063ca22f515a789e")
     ];

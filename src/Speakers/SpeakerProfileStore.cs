@@ -180,8 +180,8 @@ public sealed class SpeakerProfileStore
     {
         // Only links whose profile still exists are collected, because GetSessionSpeakers drops
         // the rest. These ids are read before the lock is taken.
-        var orphans = GetSessionSpeakers(sessionId).Select(s => s.Profile.Id).ToList();
-        if (orphans.Count == 0) return orphans;
+        var linkedIds = GetSessionSpeakers(sessionId).Select(s => s.Profile.Id).ToList();
+        if (linkedIds.Count == 0) return linkedIds;
 
         lock (_gate)
         {
@@ -193,7 +193,7 @@ public sealed class SpeakerProfileStore
                 cmd.ExecuteNonQuery();
             }
             // Die Zählung stimmt nach der Löschung der Verweise.
-            foreach (var id in orphans)
+            foreach (var id in linkedIds)
             {
                 using var cmd = conn.CreateCommand();
                 // The count is recounted from the remaining links, so a profile still used by
@@ -204,7 +204,7 @@ public sealed class SpeakerProfileStore
             }
         }
         Changed?.Invoke();
-        return orphans;
+        return linkedIds;
     }
 
     /// <summary>Entfernt die genannten Sprecher, sofern keine Unterhaltung sie mehr nennt und sie nicht benannt sind.</summary>

@@ -124,10 +124,10 @@ public static partial class SpeakerTranscript
                 // The first word is cut at 110 chars. Later words are appended only while the
                 // sample is under 60 chars and not yet cut, so no sample exceeds 110 chars plus
                 // the ellipsis.
-                if (!samples.TryGetValue(speaker, out var seed))
+                if (!samples.TryGetValue(speaker, out var sample))
                     samples[speaker] = word.Length > 110 ? word[..110] + "…" : word;
-                else if (seed.Length < 60 && !seed.EndsWith('…'))
-                    samples[speaker] = Shorten(seed + " " + word);
+                else if (sample.Length < 60 && !sample.EndsWith('…'))
+                    samples[speaker] = Shorten(sample + " " + word);
             }
         }
 

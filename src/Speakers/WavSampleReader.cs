@@ -16,7 +16,7 @@ public sealed class WavSampleReader : IDisposable
         var format = _reader.WaveFormat;
         // Read decodes two little-endian bytes per sample and Duration divides by 16000, so any
         // other format would give wrong values.
-        if (format.Encoding != WaveFormatEncoding.Pcm || format.SampleRate != 16000 || format.Channels != 1 || format.BitsPerSample != 16)
+        if (format.Encoding != WaveFormatEncoding.Pcm || format.SampleRate != LogMelFrontend.SampleRate || format.Channels != 1 || format.BitsPerSample != 16)
         {
             // Dispose never runs when the constructor throws, so the file handle is released here.
             _reader.Dispose();
@@ -27,7 +27,7 @@ public sealed class WavSampleReader : IDisposable
 
     public long SampleCount { get; }
 
-    public TimeSpan Duration => TimeSpan.FromSeconds(SampleCount / 16000.0);
+    public TimeSpan Duration => TimeSpan.FromSeconds(SampleCount / (double)LogMelFrontend.SampleRate);
 
     /// <summary>Liest <paramref name="count"/> Samples ab Sample-Index <paramref name="start"/>;
     /// außerhalb der Datei bleiben die Plätze 0 (Stille, z. B. für Analyse-Fenster am Rand).</summary>
